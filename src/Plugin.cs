@@ -67,7 +67,7 @@ public sealed class Plugin : BaseUnityPlugin
     {
         PeonsSync.Tick();
         // A vendor error is logged once
-        try { VendorNet.EnsureRegistered(); VendorWindow.Tick(Time.deltaTime); }
+        try { VendorNet.EnsureRegistered(); PlaceCommands.EnsureRegistered(); RouteNet.Tick(); VendorWindow.Tick(Time.deltaTime); }
         catch (System.Exception e) { if (!_vendorsFailed) Log.LogError($"[vendors] {e}"); _vendorsFailed = true; }
     }
 

@@ -62,9 +62,13 @@ namespace PeonsPeasants.Npcs
             }
 
             List<NpcDef> posts = table.NpcsIn(zx, zy);
+            // The routes book's generic townsfolk come with the zone they stand in, as posts do.
+            RouteBook book = RouteBookStore.Current;
+            List<RouteExtra> extras = book == null ? new List<RouteExtra>()
+                : book.Extras.FindAll(e => NpcTable.ZoneOf(e.X) == zx && NpcTable.ZoneOf(e.Z) == zy);
             // A zone with no posts returns before counting, so it neither adds to _zones nor uses
             // up one of the first three log lines.
-            if (posts.Count == 0) return;
+            if (posts.Count == 0 && extras.Count == 0) return;
             // The set is not updated as ZDOs are made, so two posts sharing an id in one zone are
             // both seeded.
             HashSet<string> inWorld = IdsIn(zx, zy);
@@ -75,6 +79,11 @@ namespace PeonsPeasants.Npcs
                 // getting duplicate NPCs.
                 if (inWorld.Contains(p.Id)) { _skipped++; continue; }
                 if (CreateStander(table, p) != null) made++;
+            }
+            foreach (RouteExtra e in extras)
+            {
+                if (inWorld.Contains(e.Id)) { _skipped++; continue; }
+                if (CreateExtra(table, e) != null) made++;
             }
             _seeded += made;
             _zones++;

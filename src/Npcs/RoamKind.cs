@@ -11,4 +11,6 @@ internal enum RoamKind
     Wander = 2,
     Town = 3,
     World = 4,
+    Stall = 5,
+    Fire = 6,
 }

@@ -97,6 +97,8 @@ namespace PeonsPeasants.Npcs
                     }
 
                 _current = book;
+                // Extras the book no longer lists leave the world.
+                NpcSeeder.RemoveExtras(aides.Contains);
                 int world2 = 0;
                 foreach (var w in book.Walkers.Values)
                     if (w.World) world2++;

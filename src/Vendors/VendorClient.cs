@@ -151,12 +151,3 @@ internal static class VendorClient
         return ok;
     }
 }
-
-// One row of a shop's shelf
-internal sealed class ShelfLine
-{
-    public string Prefab = "";
-    public int Price;
-    public int Stock;
-    public int Pays;
-}
