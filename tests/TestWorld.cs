@@ -48,16 +48,31 @@ namespace PeonsPeasants.Tests
             try { Directory.Delete(Root, true); } catch (IOException) { }
         }
 
-        // Two towns, ashby near the start and brimholt east of it, and a post in the sea.
+        // The README's example: ashby at the start, brimholt 280 m west, and a post in the sea.
         internal const string Npcs = @"{ ""format"": 1, ""landmass"": ""Example"", ""era"": ""one"",
   ""towns"": [ { ""id"": ""ashby"", ""name"": ""Ashby"", ""npcs"": 3, ""zone"": [ [20, 20, 30, 30] ] },
-               { ""id"": ""brimholt"", ""name"": ""Brimholt"", ""npcs"": 3, ""zone"": [ [140, -40, 30, 30] ] } ],
+               { ""id"": ""brimholt"", ""name"": ""Brimholt"", ""npcs"": 3, ""zone"": [ [-260, 40, 30, 30] ] } ],
   ""npcs"": [
-    { ""id"": ""ashby.smith"", ""role"": ""Blacksmith"", ""town"": ""ashby"", ""name"": ""Ulf"", ""family"": ""Metalwork"", ""x"": 24, ""z"": 18, ""yaw"": 90 },
-    { ""id"": ""ashby.baker"", ""role"": ""Baker"", ""town"": ""ashby"", ""name"": ""Sigrid"", ""female"": true, ""family"": ""Food & farm"", ""x"": 14, ""z"": 28, ""move"": ""wander"", ""walk"": 4 },
-    { ""id"": ""ashby.crier"", ""role"": ""TownCrier"", ""town"": ""ashby"", ""name"": ""Bjorn"", ""family"": ""Townsfolk"", ""x"": 30, ""z"": 30 },
-    { ""id"": ""brimholt.tanner"", ""role"": ""Tanner"", ""town"": ""brimholt"", ""name"": ""Hild"", ""female"": true, ""family"": ""Textile & leather"", ""x"": 140, ""z"": -36 },
-    { ""id"": ""brimholt.merchant"", ""role"": ""Merchant"", ""town"": ""brimholt"", ""name"": ""Orm"", ""family"": ""Escort giver"", ""x"": 146, ""z"": -44 },
-    { ""id"": ""brimholt.pier"", ""role"": ""Fisherman"", ""town"": ""brimholt"", ""name"": ""Ketil"", ""x"": 300, ""z"": 0 } ] }";
+    { ""id"": ""ashby.smith"", ""role"": ""Blacksmith"", ""town"": ""ashby"", ""name"": ""Ulf"", ""title"": ""the smith"", ""family"": ""Metalwork"", ""x"": 24, ""z"": 18, ""yaw"": 90 },
+    { ""id"": ""ashby.baker"", ""role"": ""Baker"", ""town"": ""ashby"", ""name"": ""Sigrid"", ""title"": ""the baker"", ""female"": true, ""family"": ""Food & farm"", ""x"": 14, ""z"": 28, ""move"": ""wander"", ""walk"": 4 },
+    { ""id"": ""ashby.crier"", ""role"": ""TownCrier"", ""town"": ""ashby"", ""name"": ""Bjorn"", ""title"": ""the crier"", ""family"": ""Townsfolk"", ""x"": 30, ""z"": 30 },
+    { ""id"": ""brimholt.tanner"", ""role"": ""Tanner"", ""town"": ""brimholt"", ""name"": ""Hild"", ""title"": ""the tanner"", ""female"": true, ""family"": ""Textile & leather"", ""x"": -262, ""z"": 44 },
+    { ""id"": ""brimholt.merchant"", ""role"": ""Merchant"", ""town"": ""brimholt"", ""name"": ""Orm"", ""title"": ""the merchant"", ""family"": ""Escort giver"", ""x"": -255, ""z"": 36 },
+    { ""id"": ""brimholt.pier"", ""role"": ""Fisherman"", ""town"": ""brimholt"", ""name"": ""Ketil"", ""title"": ""the fisher"", ""x"": 300, ""z"": 0 } ] }";
+
+        // The README's routes book for those two towns.
+        internal const string Routes = @"{ ""format"": 1, ""landmass"": ""Example"", ""era"": ""one"",
+  ""nodes"": [ { ""id"": ""ashby.c"", ""town"": ""ashby"", ""kind"": ""centre"", ""x"": 20, ""z"": 20 },
+             { ""id"": ""ashby.n"", ""town"": ""ashby"", ""x"": 20, ""z"": 45 },
+             { ""id"": ""ashby.w"", ""town"": ""ashby"", ""x"": -5, ""z"": 20 },
+             { ""id"": ""brimholt.c"", ""town"": ""brimholt"", ""kind"": ""centre"", ""x"": -260, ""z"": 40 },
+             { ""id"": ""brimholt.s"", ""town"": ""brimholt"", ""x"": -260, ""z"": 15 } ],
+  ""edges"": [ { ""a"": ""ashby.c"", ""b"": ""ashby.n"", ""kind"": ""street"", ""pts"": [20, 20, 20, 45] },
+             { ""a"": ""ashby.c"", ""b"": ""ashby.w"", ""kind"": ""street"", ""pts"": [20, 20, -5, 20] },
+             { ""a"": ""brimholt.c"", ""b"": ""brimholt.s"", ""kind"": ""street"", ""pts"": [-260, 40, -260, 15] },
+             { ""a"": ""ashby.w"", ""b"": ""brimholt.c"", ""kind"": ""road"", ""pts"": [-5, 20, -130, 30, -260, 40] } ],
+  ""extras"": [ { ""id"": ""ashby.x1"", ""town"": ""ashby"", ""x"": 22, ""z"": 40 } ],
+  ""walkers"": [ { ""id"": ""ashby.baker"", ""town"": ""ashby"", ""kind"": ""town"" },
+               { ""id"": ""brimholt.merchant"", ""town"": ""brimholt"", ""kind"": ""world"" } ] }";
     }
 }
