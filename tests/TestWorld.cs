@@ -70,9 +70,9 @@ namespace PeonsPeasants.Tests
   ""edges"": [ { ""a"": ""ashby.c"", ""b"": ""ashby.n"", ""kind"": ""street"", ""pts"": [20, 20, 20, 45] },
              { ""a"": ""ashby.c"", ""b"": ""ashby.w"", ""kind"": ""street"", ""pts"": [20, 20, -5, 20] },
              { ""a"": ""brimholt.c"", ""b"": ""brimholt.s"", ""kind"": ""street"", ""pts"": [-260, 40, -260, 15] },
-             { ""a"": ""ashby.w"", ""b"": ""brimholt.c"", ""kind"": ""road"", ""pts"": [-5, 20, -130, 30, -260, 40] } ],
+             { ""a"": ""ashby.c"", ""b"": ""brimholt.c"", ""kind"": ""road"", ""pts"": [20, 20, -130, 30, -260, 40] } ],
   ""extras"": [ { ""id"": ""ashby.x1"", ""town"": ""ashby"", ""x"": 22, ""z"": 40 } ],
-  ""walkers"": [ { ""id"": ""ashby.baker"", ""town"": ""ashby"", ""kind"": ""town"" },
-               { ""id"": ""brimholt.merchant"", ""town"": ""brimholt"", ""kind"": ""world"" } ] }";
+  ""walkers"": [ { ""id"": ""ashby.baker"", ""town"": ""ashby"", ""role"": ""Baker"", ""kind"": ""town"" },
+               { ""id"": ""brimholt.merchant"", ""town"": ""brimholt"", ""role"": ""Merchant"", ""kind"": ""world"" } ] }";
     }
 }

@@ -53,8 +53,7 @@ namespace UnityEngine
             s_objects.Clear();
             s_behaviours.Clear();
             s_pendingDestroy.Clear();
-            s_time = 0;
-            s_frame = 0;
+            // Time and frameCount go on: Unity's clocks run from the process's start, not the world's.
             TerrainHeight = null;
             Physics.s_terrain = null;
             GUI.ResetAll();
