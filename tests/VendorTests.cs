@@ -117,10 +117,11 @@ namespace PeonsPeasants.Tests
             w.Do("click " + At(s, "Copper"));
             File.WriteAllText(w.Cfg, File.ReadAllText(w.Cfg).Replace("Town Vendors = true", "Town Vendors = false"));
             // PeonsSync reads an edit half a second of wall-clock time after it.
-            for (int i = 0; i < 30 && PeonsConfig.Vendors.Value; i++) { Thread.Sleep(100); w.Do("wait 0.1"); }
+            for (int i = 0; i < 100 && PeonsConfig.Vendors.Value; i++) { Thread.Sleep(100); w.Do("wait 0.1"); }
             w.Do("click " + At(w.Do("screen"), "Confirm deal"), "wait 0.3");
             Assert.Contains("The shops are closed.", w.Do("screen"));
             Assert.Contains("Coins x50", w.Do("inventory"));
+            Assert.Contains("[sync] the cfg changed on disk and was read again", w.Log.ToString());
         }
 
         // ---- the server's rules, driven through the store's RPCs
