@@ -34,13 +34,12 @@ namespace PeonsPeasants.Npcs
                 s_holder.SetActive(false);
                 Object.DontDestroyOnLoad(s_holder);
             }
-            Add(scene, NpcKeys.Stander, "Haldor");
-            Add(scene, NpcKeys.StanderFemale, "Hildir");
+            Add(scene, NpcKeys.Stander, NpcPrefabHash.Stander, "Haldor");
+            Add(scene, NpcKeys.StanderFemale, NpcPrefabHash.StanderFemale, "Hildir");
         }
 
-        private static void Add(ZNetScene scene, string name, string donor)
+        private static void Add(ZNetScene scene, string name, int hash, string donor)
         {
-            int hash = name.GetStableHashCode();
             if (scene.GetPrefab(hash) != null) return;
             GameObject from = scene.GetPrefab(donor);
             if (from == null)
