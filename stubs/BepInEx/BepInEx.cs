@@ -162,9 +162,9 @@ namespace BepInEx.Bootstrap
 namespace BepInEx.Logging
 {
     [Flags]
-    public enum LogLevel { None = 0, Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32, All = 63 }
+    public enum LogLevel { Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32 }
 
-    public interface ILogSource : IDisposable { string SourceName { get; } }
+    public interface ILogSource : IDisposable { }
 
     public class ManualLogSource : ILogSource
     {
@@ -179,12 +179,10 @@ namespace BepInEx.Logging
             };
             EngineLoop.Print($"[{lv,-7}:{SourceName,10}] {data}");
         }
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
         public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
         public void Dispose() { }
     }
 

@@ -16,8 +16,6 @@ namespace BepInEx.Configuration
         public bool Equals(ConfigDefinition o) => o is not null && Section == o.Section && Key == o.Key;
         public override bool Equals(object o) => o is ConfigDefinition d && Equals(d);
         public override int GetHashCode() => HashCode.Combine(Section, Key);
-        public static bool operator ==(ConfigDefinition a, ConfigDefinition b) => a is null ? b is null : a.Equals(b);
-        public static bool operator !=(ConfigDefinition a, ConfigDefinition b) => !(a == b);
         public override string ToString() => Section + "." + Key;
     }
 
@@ -40,7 +38,6 @@ namespace BepInEx.Configuration
         protected AcceptableValueBase(Type valueType) { ValueType = valueType; }
         public Type ValueType { get; }
         public abstract object Clamp(object value);
-        public abstract bool IsValid(object value);
         public abstract string ToDescriptionString();
     }
 
@@ -61,7 +58,6 @@ namespace BepInEx.Configuration
             if (MaxValue.CompareTo(value) < 0) return MaxValue;
             return value;
         }
-        public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
         public override string ToDescriptionString() => "# Acceptable value range: From " + TomlTypeConverter.ConvertToString(MinValue, typeof(T)) + " to " + TomlTypeConverter.ConvertToString(MaxValue, typeof(T));
     }
 
@@ -130,7 +126,6 @@ namespace BepInEx.Configuration
         }
         protected T ClampValue<T>(T value) => Description.AcceptableValues != null ? (T)Description.AcceptableValues.Clamp(value) : value;
         protected void OnSettingChanged(object sender) => ConfigFile.OnSettingChanged(sender, this);
-        public void WriteDescription(StreamWriter writer) => writer.Write(DescriptionText());
         internal string DescriptionText()
         {
             var sb = new StringBuilder();

@@ -100,14 +100,8 @@ public class ZRoutedRpc
     public long GetServerPeerID() { return m_server ? m_id : 0L; }
     internal bool HasPending => m_pending.Count > 0;
 
-    public void Register(string name, Action<long> f) { Add(name, new RpcWire.Method(f)); }
     public void Register<T>(string name, Action<long, T> f) { Add(name, new RpcWire.Method(f, typeof(T))); }
     public void Register<T, U>(string name, Action<long, T, U> f) { Add(name, new RpcWire.Method(f, typeof(T), typeof(U))); }
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f)
-    { Add(name, new RpcWire.Method(f, typeof(T), typeof(U), typeof(V))); }
-    public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f)
-    { Add(name, new RpcWire.Method(f, typeof(T), typeof(U), typeof(V), typeof(B))); }
-    public void Unregister(string name) { m_functions.Remove(name.GetStableHashCode()); }
 
     private void Add(string name, RpcWire.Method m)
     {
@@ -213,13 +207,10 @@ public class ZNet : MonoBehaviour
     }
 
     public bool IsServer() { return m_isServer; }
-    public bool IsDedicated() { return false; }
     public World GetWorld() { return m_world; }
-    public long GetUID() { return ZDOMan.GetSessionID(); }
     public double GetTimeSeconds() { return m_netTime; }
     public Vector3 GetReferencePosition() { return m_referencePosition; }
     public void SetReferencePosition(Vector3 pos) { m_referencePosition = pos; }
-    public List<ZNetPeer> GetPeers() { return m_peers; }
     public ZNetPeer GetPeer(long uid)
     {
         foreach (ZNetPeer p in m_peers) if (p.m_uid == uid) return p;
@@ -284,7 +275,6 @@ public class ZNetView : MonoBehaviour
     public bool m_persistent;
     public bool m_distant;
     public ZDO.ObjectType m_type;
-    public bool m_syncInitialScale;
 
     private ZDO m_zdo;
     private readonly Dictionary<int, RpcWire.Method> m_functions = new Dictionary<int, RpcWire.Method>();
@@ -317,29 +307,15 @@ public class ZNetView : MonoBehaviour
     public ZDO GetZDO() { return m_zdo; }
     public bool IsValid() { return m_zdo != null && m_zdo.IsValid(); }
     public bool IsOwner() { return IsValid() && m_zdo.IsOwner(); }
-    public bool HasOwner() { return IsValid() && m_zdo.HasOwner(); }
-    public void ClaimOwnership() { if (IsValid() && !m_zdo.IsOwner()) m_zdo.SetOwner(ZDOMan.GetSessionID()); }
     public void ResetZDO() { m_zdo = null; }
 
-    public void Register(string name, Action<long> f) { m_functions[name.GetStableHashCode()] = new RpcWire.Method(f); }
     public void Register<T>(string name, Action<long, T> f) { m_functions[name.GetStableHashCode()] = new RpcWire.Method(f, typeof(T)); }
-    public void Register<T, U>(string name, Action<long, T, U> f)
-    { m_functions[name.GetStableHashCode()] = new RpcWire.Method(f, typeof(T), typeof(U)); }
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f)
-    { m_functions[name.GetStableHashCode()] = new RpcWire.Method(f, typeof(T), typeof(U), typeof(V)); }
-    public void Unregister(string name) { m_functions.Remove(name.GetStableHashCode()); }
 
     // To the instance on the owner's machine (an unowned object's call goes to everybody, as in the game).
     public void InvokeRPC(string method, params object[] parameters)
     {
         if (!IsValid() || ZRoutedRpc.instance == null) return;
         ZRoutedRpc.instance.InvokeRoutedRPC(m_zdo.GetOwner(), m_zdo.m_uid, method, parameters);
-    }
-
-    public void InvokeRPC(long targetID, string method, params object[] parameters)
-    {
-        if (!IsValid() || ZRoutedRpc.instance == null) return;
-        ZRoutedRpc.instance.InvokeRoutedRPC(targetID, m_zdo.m_uid, method, parameters);
     }
 
     internal void HandleRoutedRPC(long sender, int method, ZPackage pkg)

@@ -117,17 +117,12 @@ public class Player : Humanoid
     }
 }
 
-// The game's head turn: its weight moves in the animator's IK pass
+// The game's head turn: its weight moves in the animator's IK pass, which the stand-in does not run
 public class LookAt : MonoBehaviour
 {
-    public float m_blendSpeed = 2f;
     private bool m_lookAt;
     private float m_weight;
 
     public void SetLoockAtTarget(Vector3 target) { m_lookAt = true; }
     public void ResetTarget() { m_lookAt = false; }
-
-    private void OnAnimatorIK(int layerIndex) {
-        m_weight = Mathf.MoveTowards(m_weight, m_lookAt ? 1f : 0f, Time.deltaTime * m_blendSpeed);
-    }
 }

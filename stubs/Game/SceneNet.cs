@@ -33,7 +33,6 @@ public class ZNetScene : MonoBehaviour
         return zone.x >= refCenterZone.x - n && zone.x <= refCenterZone.x + n
             && zone.y >= refCenterZone.y - n && zone.y <= refCenterZone.y + n;
     }
-    public static bool InActiveArea(Vector2s zone, Vector3 refPoint) { return InActiveArea(zone, ZoneSystem.GetZone(refPoint)); }
     public static bool InActiveArea(Vector3 point, Vector3 refPoint) { return InActiveArea(ZoneSystem.GetZone(point), ZoneSystem.GetZone(refPoint)); }
 
     public ZNetView FindInstance(ZDOID id)
@@ -41,7 +40,6 @@ public class ZNetScene : MonoBehaviour
         ZDO z = ZDOMan.instance != null ? ZDOMan.instance.GetZDO(id) : null;
         return z != null && m_instances.TryGetValue(z, out ZNetView v) && v != null ? v : null;
     }
-    public GameObject FindInstance(ZDO zdo) { return m_instances.TryGetValue(zdo, out ZNetView v) && v != null ? v.gameObject : null; }
 
     internal void AddInstance(ZDO zdo, ZNetView view) { m_instances[zdo] = view; }
     internal void RemoveInstance(ZDO zdo, ZNetView view)

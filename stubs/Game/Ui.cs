@@ -24,7 +24,7 @@ public class Chat : MonoBehaviour
 // Centre and corner messages, printed as "[message] text"
 public class MessageHud : MonoBehaviour
 {
-    public enum MessageType { TopLeft = 1, Center = 2 }
+    public enum MessageType { Center = 2 }
     public static MessageHud instance;
     private void Awake() { instance = this; }
     private void OnDestroy() { if (instance == this) instance = null; }
@@ -75,7 +75,6 @@ public class StoreGui
     private static bool s_visible;
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static bool IsVisible() { return s_visible; }
-    public static void Show() { s_visible = true; }
     public static void Hide() { s_visible = false; }
 }
 
@@ -83,7 +82,6 @@ public class InventoryGui
 {
     private static bool s_visible;
     public static bool IsVisible() { return s_visible; }
-    public static void Show() { s_visible = true; }
     public static void Hide() { s_visible = false; }
 }
 
@@ -91,7 +89,6 @@ public class Minimap
 {
     private static bool s_open;
     public static bool IsOpen() { return s_open; }
-    public static void Show() { s_open = true; }
     public static void Hide() { s_open = false; }
 }
 
@@ -99,7 +96,6 @@ public class Menu
 {
     private static bool s_visible;
     public static bool IsVisible() { return s_visible; }
-    public static void Show() { s_visible = true; }
     public static void Hide() { s_visible = false; }
 }
 

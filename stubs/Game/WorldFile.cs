@@ -4,7 +4,7 @@ using UnityEngine;
 
 public static class FileHelpers
 {
-    public enum FileSource { Auto, Local, Legacy, Cloud }
+    public enum FileSource { Local = 1 }
 }
 
 public static class SaveSystem

@@ -36,7 +36,6 @@ public class ZPackage
         m_reader = new BinaryReader(m_stream, Encoding.UTF8);
     }
     public ZPackage(byte[] data) : this() { Load(data); }
-    public ZPackage(string base64) : this() { if (!string.IsNullOrEmpty(base64)) Load(Convert.FromBase64String(base64)); }
 
     public void Load(byte[] data)
     {
@@ -48,7 +47,6 @@ public class ZPackage
 
     public void Write(ZPackage pkg) { byte[] a = pkg.GetArray(); m_writer.Write(a.Length); m_writer.Write(a); }
     public void Write(byte[] array) { m_writer.Write(array.Length); m_writer.Write(array); }
-    public void Write(byte data) { m_writer.Write(data); }
     public void Write(int data) { m_writer.Write(data); }
     public void Write(uint data) { m_writer.Write(data); }
     public void Write(long data) { m_writer.Write(data); }
@@ -63,7 +61,6 @@ public class ZPackage
 
     public ZPackage ReadPackage() { int n = m_reader.ReadInt32(); return new ZPackage(ReadExactly(n)); }
     public byte[] ReadByteArray() { return ReadExactly(m_reader.ReadInt32()); }
-    public byte ReadByte() { return m_reader.ReadByte(); }
     public int ReadInt() { return m_reader.ReadInt32(); }
     public uint ReadUInt() { return m_reader.ReadUInt32(); }
     public long ReadLong() { return m_reader.ReadInt64(); }
@@ -84,10 +81,6 @@ public class ZPackage
     }
 
     public byte[] GetArray() { m_writer.Flush(); return m_stream.ToArray(); }
-    public string GetBase64() { return Convert.ToBase64String(GetArray()); }
-    public void SetPos(int pos) { m_writer.Flush(); m_stream.Position = pos; }
-    public int GetPos() { m_writer.Flush(); return (int)m_stream.Position; }
-    public int Size() { m_writer.Flush(); return (int)m_stream.Length; }
 }
 
 public struct ZDOID : IEquatable<ZDOID>
@@ -100,14 +93,12 @@ public struct ZDOID : IEquatable<ZDOID>
     public bool Equals(ZDOID o) { return UserID == o.UserID && ID == o.ID; }
     public override bool Equals(object o) { return o is ZDOID z && Equals(z); }
     public override int GetHashCode() { return UserID.GetHashCode() ^ ID.GetHashCode(); }
-    public static bool operator ==(ZDOID a, ZDOID b) { return a.Equals(b); }
-    public static bool operator !=(ZDOID a, ZDOID b) { return !a.Equals(b); }
     public override string ToString() { return UserID + ":" + ID; }
 }
 
 public class ZDO
 {
-    public enum ObjectType { Default, Prioritized, Solid, Terrain }
+    public enum ObjectType { Default }
 
     public ZDOID m_uid;
     private int m_prefab;
@@ -122,11 +113,8 @@ public class ZDO
 
     internal readonly Dictionary<int, float> m_floats = new Dictionary<int, float>();
     internal readonly Dictionary<int, Vector3> m_vec3 = new Dictionary<int, Vector3>();
-    internal readonly Dictionary<int, Quaternion> m_quats = new Dictionary<int, Quaternion>();
     internal readonly Dictionary<int, int> m_ints = new Dictionary<int, int>();
-    internal readonly Dictionary<int, long> m_longs = new Dictionary<int, long>();
     internal readonly Dictionary<int, string> m_strings = new Dictionary<int, string>();
-    internal readonly Dictionary<int, byte[]> m_bytes = new Dictionary<int, byte[]>();
 
     internal ZDO(ZDOID uid, Vector3 pos) { m_uid = uid; m_position = pos; }
 
@@ -158,21 +146,15 @@ public class ZDO
 
     public void Set(string name, float value) { Put(m_floats, name, value); }
     public void Set(string name, Vector3 value) { Put(m_vec3, name, value); }
-    public void Set(string name, Quaternion value) { Put(m_quats, name, value); }
     public void Set(string name, int value) { Put(m_ints, name, value); }
     public void Set(string name, bool value) { Put(m_ints, name, value ? 1 : 0); }
-    public void Set(string name, long value) { Put(m_longs, name, value); }
     public void Set(string name, string value) { Put(m_strings, name, value ?? ""); }
-    public void Set(string name, byte[] value) { Put(m_bytes, name, value); }
 
     public float GetFloat(string name, float defaultValue = 0f) { return Take(m_floats, name, defaultValue); }
     public Vector3 GetVec3(string name, Vector3 defaultValue) { return Take(m_vec3, name, defaultValue); }
-    public Quaternion GetQuaternion(string name, Quaternion defaultValue) { return Take(m_quats, name, defaultValue); }
     public int GetInt(string name, int defaultValue = 0) { return Take(m_ints, name, defaultValue); }
     public bool GetBool(string name, bool defaultValue = false) { return Take(m_ints, name, defaultValue ? 1 : 0) != 0; }
-    public long GetLong(string name, long defaultValue = 0L) { return Take(m_longs, name, defaultValue); }
     public string GetString(string name, string defaultValue = "") { return Take(m_strings, name, defaultValue); }
-    public byte[] GetByteArray(string name, byte[] defaultValue = null) { return Take(m_bytes, name, defaultValue); }
 
     public override string ToString() { return "ZDO " + m_uid + " prefab " + m_prefab + " at " + m_position; }
 
@@ -183,11 +165,8 @@ public class ZDO
         p.Write((int)Type); p.Write(Distant);
         p.Write(m_floats.Count); foreach (var kv in m_floats) { p.Write(kv.Key); p.Write(kv.Value); }
         p.Write(m_vec3.Count); foreach (var kv in m_vec3) { p.Write(kv.Key); p.Write(kv.Value); }
-        p.Write(m_quats.Count); foreach (var kv in m_quats) { p.Write(kv.Key); p.Write(kv.Value); }
         p.Write(m_ints.Count); foreach (var kv in m_ints) { p.Write(kv.Key); p.Write(kv.Value); }
-        p.Write(m_longs.Count); foreach (var kv in m_longs) { p.Write(kv.Key); p.Write(kv.Value); }
         p.Write(m_strings.Count); foreach (var kv in m_strings) { p.Write(kv.Key); p.Write(kv.Value); }
-        p.Write(m_bytes.Count); foreach (var kv in m_bytes) { p.Write(kv.Key); p.Write(kv.Value); }
     }
 
     internal static ZDO Load(ZPackage p)
@@ -199,11 +178,8 @@ public class ZDO
         z.Distant = p.ReadBool();
         for (int n = p.ReadInt(); n > 0; n--) z.m_floats[p.ReadInt()] = p.ReadSingle();
         for (int n = p.ReadInt(); n > 0; n--) z.m_vec3[p.ReadInt()] = p.ReadVector3();
-        for (int n = p.ReadInt(); n > 0; n--) z.m_quats[p.ReadInt()] = p.ReadQuaternion();
         for (int n = p.ReadInt(); n > 0; n--) z.m_ints[p.ReadInt()] = p.ReadInt();
-        for (int n = p.ReadInt(); n > 0; n--) z.m_longs[p.ReadInt()] = p.ReadLong();
         for (int n = p.ReadInt(); n > 0; n--) z.m_strings[p.ReadInt()] = p.ReadString();
-        for (int n = p.ReadInt(); n > 0; n--) z.m_bytes[p.ReadInt()] = p.ReadByteArray();
         return z;
     }
 }

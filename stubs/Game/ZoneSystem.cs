@@ -12,8 +12,6 @@ public struct Vector2s : IEquatable<Vector2s>
     public bool Equals(Vector2s o) { return x == o.x && y == o.y; }
     public override bool Equals(object o) { return o is Vector2s v && Equals(v); }
     public override int GetHashCode() { return (x * 73856093) ^ (y * 19349663); }
-    public static bool operator ==(Vector2s a, Vector2s b) { return a.Equals(b); }
-    public static bool operator !=(Vector2s a, Vector2s b) { return !a.Equals(b); }
     public override string ToString() { return "(" + x + ", " + y + ")"; }
 }
 
@@ -28,10 +26,9 @@ public struct SimulationDistance
 
 public class ZoneSystem : MonoBehaviour
 {
-    public enum SpawnMode { Full, Client, Ghost }
+    public enum SpawnMode { Full, Ghost = 2 }
 
     public static ZoneSystem instance;
-    public const float c_ZoneSize = 64f;
     public float m_waterLevel = 30f;
     public int m_activeArea = 2;
     public int m_activeDistantArea = 1;
@@ -60,8 +57,6 @@ public class ZoneSystem : MonoBehaviour
         height = WorldGenerator.instance != null ? WorldGenerator.instance.GetHeight(p.x, p.z) : 0f;
         return WorldGenerator.instance != null;
     }
-
-    public float GetGroundHeight(Vector3 p) { GetGroundHeight(p, out float h); return h; }
 
     // The game's update, run by the host before each engine frame: the zones around the reference point are laid once.
     internal void UpdateZones(Vector3 refPoint)

@@ -6,7 +6,6 @@ namespace ServerSync
 {
     public abstract class OwnConfigEntryBase
     {
-        public bool SynchronizedConfig = true;
         public abstract ConfigEntryBase BaseConfig { get; }
     }
 
@@ -15,7 +14,6 @@ namespace ServerSync
         public SyncedConfigEntry(ConfigEntry<T> sourceConfig) { SourceConfig = sourceConfig; }
         public readonly ConfigEntry<T> SourceConfig;
         public override ConfigEntryBase BaseConfig => SourceConfig;
-        public T Value { get => SourceConfig.Value; set => SourceConfig.Value = value; }
     }
 
     public class ConfigSync
@@ -25,12 +23,10 @@ namespace ServerSync
         public readonly string Name;
         public string DisplayName;
         public string CurrentVersion;
-        public string MinimumRequiredVersion;
         public bool ModRequired;
         public bool IsLocked { get; set; }
         // The world runs as a host, so this side is the server and its values are the true ones.
         public bool IsSourceOfTruth => true;
-        public bool InitialSyncDone => true;
         public IReadOnlyList<OwnConfigEntryBase> Entries => _entries;
 
         public SyncedConfigEntry<T> AddConfigEntry<T>(ConfigEntry<T> configEntry)

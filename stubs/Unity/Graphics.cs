@@ -7,24 +7,24 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
 {
-    public enum GraphicsDeviceType { OpenGL2 = 0, Direct3D9 = 1, Direct3D11 = 2, Null = 4, OpenGLES3 = 11, Metal = 16, OpenGLCore = 17, Direct3D12 = 18, Vulkan = 21 }
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
-    public enum ShaderPropertyType { Color, Vector, Float, Range, Texture, Int }
+    public enum GraphicsDeviceType { Null = 4 }
+    public enum ShadowCastingMode { On = 1 }
+    public enum ShaderPropertyType { Color, Vector, Float, Range, Texture }
 }
 
 namespace UnityEngine
 {
-    public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
+    public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms }
     public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }
-    public enum HumanBodyBones { Hips, LeftUpperLeg, RightUpperLeg, LeftLowerLeg, RightLowerLeg, LeftFoot, RightFoot, Spine, Chest, Neck, Head, LeftShoulder, RightShoulder, LeftUpperArm, RightUpperArm, LeftLowerArm, RightLowerArm, LeftHand, RightHand, LastBone = 55 }
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, DXT1 = 10, DXT5 = 12 }
-    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7 }
-    public enum RenderTextureReadWrite { Default, Linear, sRGB }
-    public enum MaterialGlobalIlluminationFlags { None = 0, RealtimeEmissive = 1, BakedEmissive = 2, EmissiveIsBlack = 4, AnyEmissive = 3 }
+    public enum HumanBodyBones { Neck = 9, Head }
+    public enum TextureFormat { RGB24 = 3, RGBA32 = 4 }
+    public enum RenderTextureFormat { ARGB32 = 0, Default = 7 }
+    public enum RenderTextureReadWrite { Default, sRGB = 2 }
+    public enum MaterialGlobalIlluminationFlags { EmissiveIsBlack = 4 }
 
     public class ScriptableObject : Object { }
 
-    public class Avatar : Object { public bool isHuman, isValid = true; }
+    public class Avatar : Object { public bool isHuman; }
 
     public class AnimationClip : Object { public float length; public bool isLooping; }
 
@@ -32,10 +32,6 @@ namespace UnityEngine
     {
         public string name = "";
         public AnimatorControllerParameterType type;
-        public float defaultFloat;
-        public int defaultInt;
-        public bool defaultBool;
-        public int nameHash => Animator.StringToHash(name);
     }
 
     // The host sets the clips and parameters a controller has (Unity reads them from the asset).
@@ -63,21 +59,8 @@ namespace UnityEngine
         public Transform GetBoneTransform(HumanBodyBones b) => isHuman && m_bones.TryGetValue(b, out var t) ? t : null;
         public void SetBoneTransform(HumanBodyBones b, Transform t) { m_bones[b] = t; }
 
-        T Get<T>(int id) { if (m_values.TryGetValue(id, out var v) && v is T t) return t; var p = parameters.FirstOrDefault(x => x.nameHash == id); return p == null ? default : (T)(object)(typeof(T) == typeof(float) ? (object)p.defaultFloat : typeof(T) == typeof(int) ? p.defaultInt : (object)p.defaultBool); }
-        public void SetFloat(string n, float v) => m_values[StringToHash(n)] = v;
-        public void SetFloat(int id, float v) => m_values[id] = v;
         public void SetBool(string n, bool v) => m_values[StringToHash(n)] = v;
-        public void SetBool(int id, bool v) => m_values[id] = v;
-        public void SetInteger(string n, int v) => m_values[StringToHash(n)] = v;
-        public void SetInteger(int id, int v) => m_values[id] = v;
         public void SetTrigger(string n) => m_values[StringToHash(n)] = true;
-        public void SetTrigger(int id) => m_values[id] = true;
-        public float GetFloat(string n) => Get<float>(StringToHash(n));
-        public float GetFloat(int id) => Get<float>(id);
-        public bool GetBool(string n) => Get<bool>(StringToHash(n));
-        public bool GetBool(int id) => Get<bool>(id);
-        public int GetInteger(string n) => Get<int>(StringToHash(n));
-        public int GetInteger(int id) => Get<int>(id);
     }
 
     public class Renderer : Component
@@ -86,20 +69,13 @@ namespace UnityEngine
         public ShadowCastingMode shadowCastingMode = ShadowCastingMode.On;
         Material[] m_materials = new Material[0];
         public Material sharedMaterial { get => m_materials.Length > 0 ? m_materials[0] : null; set { if (m_materials.Length == 0) m_materials = new Material[1]; m_materials[0] = value; } }
-        public Material material { get => sharedMaterial; set => sharedMaterial = value; }
         public Material[] sharedMaterials { get => (Material[])m_materials.Clone(); set => m_materials = (Material[])(value ?? new Material[0]).Clone(); }
-        public Material[] materials { get => sharedMaterials; set => sharedMaterials = value; }
         public bool isVisible => false;
-        public Bounds bounds => new Bounds(transform.position, Vector3.zero);
-        public Bounds localBounds { get; set; }
-        public Matrix4x4 localToWorldMatrix => transform.localToWorldMatrix;
     }
-    public class MeshRenderer : Renderer { }
     public class SkinnedMeshRenderer : Renderer
     {
         public Mesh sharedMesh;
         public Transform[] bones = new Transform[0];
-        public Transform rootBone;
         public bool updateWhenOffscreen;
         // Bakes the mesh as it is: no skinning runs here, so the posed vertices are the mesh's own.
         public void BakeMesh(Mesh mesh)
@@ -149,7 +125,6 @@ namespace UnityEngine
         readonly HashSet<string> m_keywords = new HashSet<string>();
         public Shader shader;
         public MaterialGlobalIlluminationFlags globalIlluminationFlags;
-        public Material(Shader shader) { this.shader = shader; }
         public Material(Material source)
         {
             shader = source.shader; name = source.name; globalIlluminationFlags = source.globalIlluminationFlags;
@@ -162,7 +137,6 @@ namespace UnityEngine
         public float GetFloat(string n) => Get<float>(n);
         public void SetColor(string n, Color c) => m_props[n] = c;
         public Color GetColor(string n) => Get<Color>(n);
-        public void SetVector(string n, Vector4 v) => m_props[n] = v;
         public Vector4 GetVector(string n) => Get<Vector4>(n);
         public void SetTexture(string n, Texture t) => m_props[n] = t;
         public Texture GetTexture(string n) => Get<Texture>(n);
@@ -240,6 +214,5 @@ namespace UnityEngine
         public string[] GetAllAssetNames() => new string[0];
         public T LoadAsset<T>(string name) where T : Object => null;
         public T[] LoadAllAssets<T>() where T : Object => new T[0];
-        public void Unload(bool unloadAllLoadedObjects) { }
     }
 }

@@ -7,27 +7,14 @@ using System.Text;
 
 namespace UnityEngine
 {
-    public enum EventType { MouseDown = 0, MouseUp = 1, MouseMove = 2, MouseDrag = 3, KeyDown = 4, KeyUp = 5, ScrollWheel = 6, Repaint = 7, Layout = 8, Ignore = 11, Used = 12 }
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
-    public enum TextClipping { Overflow, Clip }
-    public enum ImagePosition { ImageLeft, ImageAbove, ImageOnly, TextOnly }
-    public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
+    public enum EventType { MouseDown = 0, KeyDown = 4, Repaint = 7, Used = 12 }
+    public enum TextAnchor { UpperLeft, MiddleLeft = 3, MiddleCenter, MiddleRight }
+    public enum FontStyle { Normal, Bold, Italic }
 
     public enum KeyCode
     {
-        None = 0, Backspace = 8, Tab = 9, Clear = 12, Return = 13, Pause = 19, Escape = 27, Space = 32,
-        Quote = 39, Comma = 44, Minus = 45, Period = 46, Slash = 47,
-        Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
-        Semicolon = 59, Equals = 61, LeftBracket = 91, Backslash = 92, RightBracket = 93, BackQuote = 96,
-        A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
-        Delete = 127,
-        Keypad0 = 256, Keypad1, Keypad2, Keypad3, Keypad4, Keypad5, Keypad6, Keypad7, Keypad8, Keypad9,
-        KeypadPeriod = 266, KeypadDivide, KeypadMultiply, KeypadMinus, KeypadPlus, KeypadEnter, KeypadEquals,
-        UpArrow = 273, DownArrow, RightArrow, LeftArrow, Insert, Home, End, PageUp, PageDown,
-        F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
-        RightShift = 303, LeftShift = 304, RightControl = 305, LeftControl = 306, RightAlt = 307, LeftAlt = 308,
-        Mouse0 = 323, Mouse1, Mouse2, Mouse3, Mouse4
+        Backspace = 8, Return = 13, Escape = 27, KeypadEnter = 271,
+        Mouse0 = 323, Mouse1
     }
 
     public static class Screen
@@ -40,15 +27,12 @@ namespace UnityEngine
     {
         public EventType type;
         public int button, clickCount;
-        public bool shift, control, alt, command;
+        public bool shift, control;
         public KeyCode keyCode;
-        public char character;
         internal Vector2 m_screen;
         public Event() { }
         public static Event current { get; set; }
         public Vector2 mousePosition { get => m_screen - GUI.s_offset; set => m_screen = value + GUI.s_offset; }
-        public bool isMouse => type == EventType.MouseDown || type == EventType.MouseUp || type == EventType.MouseMove || type == EventType.MouseDrag;
-        public bool isKey => type == EventType.KeyDown || type == EventType.KeyUp;
         public void Use() { type = EventType.Used; }
         public override string ToString() => "Event:" + type;
     }
@@ -85,9 +69,6 @@ namespace UnityEngine
         internal static void ResetAll() { s_pendingKeys.Clear(); s_down.Clear(); s_events.Clear(); s_mouse = Vector2.zero; }
 
         public static bool GetKeyDown(KeyCode k) => s_down.Contains(k);
-        public static bool GetMouseButtonDown(int b) => s_down.Contains(KeyCode.Mouse0 + b);
-        public static bool anyKeyDown => s_down.Count > 0;
-        public static Vector3 mousePosition => new Vector3(s_mouse.x, Screen.height - s_mouse.y, 0f);
     }
 
     public class RectOffset
@@ -95,8 +76,6 @@ namespace UnityEngine
         public int left, right, top, bottom;
         public RectOffset() { }
         public RectOffset(int left, int right, int top, int bottom) { this.left = left; this.right = right; this.top = top; this.bottom = bottom; }
-        public int horizontal => left + right;
-        public int vertical => top + bottom;
         internal RectOffset Copy() => new RectOffset(left, right, top, bottom);
     }
 
@@ -104,47 +83,36 @@ namespace UnityEngine
     {
         public Texture2D background;
         public Color textColor = Color.black;
-        public Texture2D[] scaledBackgrounds = new Texture2D[0];
-        internal GUIStyleState Copy() => new GUIStyleState { background = background, textColor = textColor, scaledBackgrounds = (Texture2D[])scaledBackgrounds.Clone() };
+        internal GUIStyleState Copy() => new GUIStyleState { background = background, textColor = textColor };
     }
 
     public class GUIStyle
     {
         public string name = "";
         public GUIStyleState normal = new GUIStyleState(), hover = new GUIStyleState(), active = new GUIStyleState(), focused = new GUIStyleState();
-        public GUIStyleState onNormal = new GUIStyleState(), onHover = new GUIStyleState(), onActive = new GUIStyleState(), onFocused = new GUIStyleState();
-        public RectOffset border = new RectOffset(), margin = new RectOffset(), padding = new RectOffset(), overflow = new RectOffset();
+        public RectOffset padding = new RectOffset();
         public int fontSize;
         public FontStyle fontStyle;
         public TextAnchor alignment;
-        public bool wordWrap, richText = true, stretchWidth = true, stretchHeight;
-        public TextClipping clipping;
-        public ImagePosition imagePosition;
-        public Vector2 contentOffset;
-        public float fixedWidth, fixedHeight;
+        public bool wordWrap, richText = true;
         public GUIStyle() { }
         public GUIStyle(GUIStyle other)
         {
             if (other == null) return;
             name = other.name; fontSize = other.fontSize; fontStyle = other.fontStyle; alignment = other.alignment;
-            wordWrap = other.wordWrap; richText = other.richText; stretchWidth = other.stretchWidth; stretchHeight = other.stretchHeight;
-            clipping = other.clipping; imagePosition = other.imagePosition; contentOffset = other.contentOffset; fixedWidth = other.fixedWidth; fixedHeight = other.fixedHeight;
+            wordWrap = other.wordWrap; richText = other.richText;
             normal = other.normal.Copy(); hover = other.hover.Copy(); active = other.active.Copy(); focused = other.focused.Copy();
-            onNormal = other.onNormal.Copy(); onHover = other.onHover.Copy(); onActive = other.onActive.Copy(); onFocused = other.onFocused.Copy();
-            border = other.border.Copy(); margin = other.margin.Copy(); padding = other.padding.Copy(); overflow = other.overflow.Copy();
+            padding = other.padding.Copy();
         }
-        public static GUIStyle none => new GUIStyle { name = "none" };
         public override string ToString() => name;
     }
 
     public class GUIContent
     {
-        public string text = "", tooltip = "";
+        public string text = "";
         public Texture image;
         public GUIContent() { }
         public GUIContent(string text) { this.text = text ?? ""; }
-        public GUIContent(Texture image) { this.image = image; }
-        public GUIContent(string text, Texture image) : this(text) { this.image = image; }
         public static GUIContent none => new GUIContent("");
     }
 
@@ -234,20 +202,10 @@ namespace UnityEngine
         }
         static string Text(GUIContent c) => c == null ? "" : c.text != "" || c.image == null ? c.text : "[" + c.image.name + "]";
 
-        public static void Label(Rect r, string text) => Record("Label", r, text);
         public static void Label(Rect r, string text, GUIStyle style) => Record("Label", r, text);
-        public static void Label(Rect r, GUIContent c) => Record("Label", r, Text(c));
-        public static void Label(Rect r, GUIContent c, GUIStyle style) => Record("Label", r, Text(c));
-        public static void Label(Rect r, Texture image) => Record("Label", r, image != null ? "[" + image.name + "]" : "");
-        public static void Box(Rect r, string text) => Record("Box", r, text);
-        public static void Box(Rect r, string text, GUIStyle style) => Record("Box", r, text);
-        public static void Box(Rect r, GUIContent c) => Record("Box", r, Text(c));
         public static void Box(Rect r, GUIContent c, GUIStyle style) => Record("Box", r, Text(c));
 
-        public static bool Button(Rect r, string text) => Button(r, new GUIContent(text), skin.button);
         public static bool Button(Rect r, string text, GUIStyle style) => Button(r, new GUIContent(text), style);
-        public static bool Button(Rect r, Texture image) => Button(r, new GUIContent(image), skin.button);
-        public static bool Button(Rect r, GUIContent c) => Button(r, c, skin.button);
         public static bool Button(Rect r, GUIContent c, GUIStyle style)
         {
             s_controlCount++;
@@ -258,9 +216,6 @@ namespace UnityEngine
             return true;
         }
 
-        public static string TextField(Rect r, string text) => TextField(r, text, -1, skin.textField);
-        public static string TextField(Rect r, string text, int maxLength) => TextField(r, text, maxLength, skin.textField);
-        public static string TextField(Rect r, string text, GUIStyle style) => TextField(r, text, -1, style);
         public static string TextField(Rect r, string text, int maxLength, GUIStyle style)
         {
             int id = ++s_controlCount + 100000;
@@ -286,9 +241,7 @@ namespace UnityEngine
             => GUIUtility.keyboardControl != 0 && s_nameIds.TryGetValue(s_focusName, out int id) && id == GUIUtility.keyboardControl ? s_focusName : "";
 
         public static void DrawTexture(Rect r, Texture image) => Record("Texture", r, image != null ? image.name : "");
-        public static void DrawTexture(Rect r, Texture image, ScaleMode mode, bool alphaBlend = true, float imageAspect = 0f) => DrawTexture(r, image);
         public static void DrawTextureWithTexCoords(Rect r, Texture image, Rect texCoords) => DrawTexture(r, image);
-        public static void DrawTextureWithTexCoords(Rect r, Texture image, Rect texCoords, bool alphaBlend) => DrawTexture(r, image);
 
         public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect) => BeginScrollView(position, scrollPosition, viewRect, false, false);
         public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect, bool alwaysShowHorizontal, bool alwaysShowVertical)
@@ -299,8 +252,6 @@ namespace UnityEngine
             return scrollPosition;
         }
         public static void EndScrollView() => Pop();
-        public static void BeginGroup(Rect position) => Push(position, position.position);
-        public static void EndGroup() => Pop();
         static void Push(Rect position, Vector2 shift)
         {
             s_clips.Push((s_offset, s_clip));

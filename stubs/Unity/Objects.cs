@@ -7,9 +7,8 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
     public enum FindObjectsSortMode { None, InstanceID }
-    public enum FindObjectsInactive { Exclude, Include }
+    public enum FindObjectsInactive { Exclude }
 
     [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
 
@@ -19,10 +18,8 @@ namespace UnityEngine
         internal readonly int m_id = ++s_nextId;
         internal bool m_destroyed;
         string m_name = "";
-        public HideFlags hideFlags;
 
         public virtual string name { get => m_name; set => m_name = value ?? ""; }
-        public int GetInstanceID() => m_id;
         public override int GetHashCode() => m_id;
         public override bool Equals(object o) => o is Object u ? this == u : o == null && m_destroyed;
         public override string ToString() => name + " (" + GetType().FullName + ")";
@@ -38,13 +35,8 @@ namespace UnityEngine
         public static implicit operator bool(Object o) => !Dead(o);
 
         public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, false, null);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, parent, false, null);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Clone(original, parent, worldPositionStays, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Clone(original, null, false, (position, rotation));
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Clone(original, parent, false, (position, rotation));
-        public static Object Instantiate(Object original) => Clone(original, null, false, null);
-        public static Object Instantiate(Object original, Transform parent) => Clone(original, parent, false, null);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Clone(original, null, false, (position, rotation));
 
         static Object Clone(Object original, Transform parent, bool stays, (Vector3, Quaternion)? at)
         {
@@ -192,10 +184,8 @@ namespace UnityEngine
             m_components.Add(m_transform);
             EngineLoop.s_objects.Add(this);
         }
-        public GameObject(string name, params Type[] components) : this(name) { foreach (Type t in components) AddComponent(t); }
 
         public Transform transform => m_transform;
-        public GameObject gameObject => this;
         public bool activeSelf => m_active;
         public bool activeInHierarchy => m_active && !m_destroyed && (m_transform.m_parent == null || m_transform.m_parent.gameObject.activeInHierarchy);
         public void SetActive(bool value)
@@ -204,7 +194,6 @@ namespace UnityEngine
             m_active = value;
             EngineLoop.Wake(this);
         }
-        public bool CompareTag(string t) => tag == t;
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
         public Component AddComponent(Type type)
@@ -219,23 +208,16 @@ namespace UnityEngine
         }
 
         public Component GetComponent(Type t) { foreach (Component c in m_components) if (!c.m_destroyed && t.IsInstanceOfType(c)) return c; return null; }
-        public Component GetComponent(string type) { foreach (Component c in m_components) if (!c.m_destroyed && c.GetType().Name == type) return c; return null; }
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
         public T[] GetComponents<T>() => m_components.Where(c => !c.m_destroyed && c is T).Cast<T>().ToArray();
-        public Component[] GetComponents(Type t) => m_components.Where(c => !c.m_destroyed && t.IsInstanceOfType(c)).ToArray();
-        public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(GetComponents<T>()); }
 
-        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => (T)(object)GetComponentInChildren(typeof(T), includeInactive);
         public Component GetComponentInChildren(Type t, bool includeInactive = false)
         {
             foreach (Component c in InChildren(t, includeInactive)) return c;
             return null;
         }
-        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => InChildren(typeof(T), includeInactive).Cast<T>().ToArray();
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { results.Clear(); results.AddRange(GetComponentsInChildren<T>(includeInactive)); }
-        public Component[] GetComponentsInChildren(Type t, bool includeInactive = false) => InChildren(t, includeInactive).ToArray();
         IEnumerable<Component> InChildren(Type t, bool includeInactive)
         {
             if (!includeInactive && !activeInHierarchy) yield break;
@@ -243,7 +225,6 @@ namespace UnityEngine
             foreach (Transform ch in m_transform.m_children.ToArray())
                 foreach (Component c in ch.gameObject.InChildren(t, includeInactive)) yield return c;
         }
-        public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) { var a = GetComponentsInParent<T>(includeInactive); return a.Length > 0 ? a[0] : default; }
         public T[] GetComponentsInParent<T>(bool includeInactive = false)
         {
@@ -263,20 +244,12 @@ namespace UnityEngine
         public GameObject gameObject => m_go;
         public Transform transform => m_go?.transform;
         public override string name { get => m_go != null ? m_go.name : base.name; set { if (m_go != null) m_go.name = value; else base.name = value; } }
-        public string tag { get => m_go.tag; set => m_go.tag = value; }
-        public bool CompareTag(string t) => m_go.tag == t;
-        public Component GetComponent(Type t) => m_go.GetComponent(t);
         public T GetComponent<T>() => m_go.GetComponent<T>();
-        public T[] GetComponents<T>() => m_go.GetComponents<T>();
-        public void GetComponents<T>(List<T> results) => m_go.GetComponents(results);
         public T GetComponentInChildren<T>() => m_go.GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => m_go.GetComponentInChildren<T>(includeInactive);
-        public T[] GetComponentsInChildren<T>() => m_go.GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => m_go.GetComponentsInChildren<T>(includeInactive);
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => m_go.GetComponentsInChildren(includeInactive, results);
         public T GetComponentInParent<T>() => m_go.GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) => m_go.GetComponentInParent<T>(includeInactive);
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => m_go.GetComponentsInParent<T>(includeInactive);
     }
 
     public class Behaviour : Component
@@ -324,8 +297,6 @@ namespace UnityEngine
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 lossyScale => m_parent == null ? m_ls : Vector3.Scale(m_parent.lossyScale, m_ls);
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
-        public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
-        public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
         public Matrix4x4 localToWorldMatrix => m_parent == null ? Matrix4x4.TRS(m_lp, m_lr, m_ls) : m_parent.localToWorldMatrix * Matrix4x4.TRS(m_lp, m_lr, m_ls);
         public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
 

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+    public enum QueryTriggerInteraction { UseGlobal, Ignore }
 
     public struct LayerMask
     {
@@ -16,9 +16,6 @@ namespace UnityEngine
                 "character_noenv", "vehicle", "piece_nonsolid", "viewblock", "WaterVolume", "weapon", "blocker", "pathblocker", "smoke", "skybox", "Player", "UI3D" };
             Array.Copy(fixedNames, s_names, 32);
         }
-        public int value;
-        public static implicit operator int(LayerMask m) => m.value;
-        public static implicit operator LayerMask(int v) => new LayerMask { value = v };
         public static int NameToLayer(string name) { int i = Array.IndexOf(s_names, name); return i; }
         public static int GetMask(params string[] names)
         {
@@ -38,13 +35,12 @@ namespace UnityEngine
     public class Collider : Component
     {
         public bool enabled = true;
-        public bool isTrigger;
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>(true);
     }
-    public class CapsuleCollider : Collider { public float radius = 0.5f, height = 2f; public Vector3 center; public int direction = 1; }
+    public class CapsuleCollider : Collider { public float radius = 0.5f, height = 2f; public Vector3 center; }
     public class TerrainCollider : Collider { }
 
-    public class Rigidbody : Component { public Vector3 velocity; public bool isKinematic, useGravity = true; }
+    public class Rigidbody : Component { }
 
     public static class Physics
     {
@@ -105,8 +101,6 @@ namespace UnityEngine
             => Terrain(origin, direction, maxDistance, layerMask, out _);
         public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
             => Terrain(ray.origin, ray.direction, maxDistance, layerMask, out hitInfo);
-        public static bool Raycast(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-            => Terrain(ray.origin, ray.direction, maxDistance, layerMask, out _);
         public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
         {
             if (results.Length == 0 || !Terrain(origin, direction, maxDistance, layerMask, out RaycastHit hit)) return 0;
@@ -115,6 +109,5 @@ namespace UnityEngine
         }
 
         public static int OverlapCapsuleNonAlloc(Vector3 p0, Vector3 p1, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => 0;
-        public static int OverlapSphereNonAlloc(Vector3 p, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => 0;
     }
 }

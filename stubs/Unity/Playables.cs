@@ -5,19 +5,18 @@ using UnityEngine.Playables;
 
 namespace UnityEngine.Playables
 {
-    public enum DirectorUpdateMode { DSPClock, GameTime, UnscaledGameTime, Manual }
+    public enum DirectorUpdateMode { GameTime = 1 }
 
     internal sealed class GraphData { internal string name; internal bool destroyed, playing; internal DirectorUpdateMode mode = DirectorUpdateMode.GameTime; }
 
     internal sealed class PlayableNode
     {
         internal GraphData graph;
-        internal bool destroyed;
         internal double time, speed = 1;
         internal readonly List<PlayableNode> inputs = new List<PlayableNode>();
         internal readonly List<float> weights = new List<float>();
         internal object payload;
-        internal bool Valid => !destroyed && graph != null && !graph.destroyed;
+        internal bool Valid => graph != null && !graph.destroyed;
         internal void Grow(int n) { while (inputs.Count < n) { inputs.Add(null); weights.Add(0f); } }
     }
 
@@ -33,8 +32,6 @@ namespace UnityEngine.Playables
         public bool IsValid() => d != null && !d.destroyed;
         public void Destroy() { if (!IsValid()) throw new InvalidOperationException("The PlayableGraph is invalid."); d.destroyed = true; }
         public void Play() { Check(); d.playing = true; }
-        public void Stop() { Check(); d.playing = false; }
-        public bool IsPlaying() => IsValid() && d.playing;
         public void SetTimeUpdateMode(DirectorUpdateMode mode) { Check(); d.mode = mode; }
         void Check() { if (!IsValid()) throw new InvalidOperationException("The PlayableGraph is invalid. It may have been Destroyed."); }
         internal PlayableNode NewNode(int inputs, object payload)
@@ -71,21 +68,13 @@ namespace UnityEngine.Playables
             return n;
         }
         public static bool IsValid<U>(this U playable) where U : struct, IPlayable => playable.GetHandle().IsValid();
-        public static void Destroy<U>(this U playable) where U : struct, IPlayable => N(playable).destroyed = true;
-        public static double GetTime<U>(this U playable) where U : struct, IPlayable => N(playable).time;
         public static void SetTime<U>(this U playable, double value) where U : struct, IPlayable => N(playable).time = value;
-        public static double GetSpeed<U>(this U playable) where U : struct, IPlayable => N(playable).speed;
         public static void SetSpeed<U>(this U playable, double value) where U : struct, IPlayable => N(playable).speed = value;
         public static void SetInputWeight<U>(this U playable, int inputIndex, float weight) where U : struct, IPlayable
         {
             PlayableNode n = N(playable);
             if (inputIndex < 0 || inputIndex >= n.inputs.Count) throw new ArgumentOutOfRangeException(nameof(inputIndex));
             n.weights[inputIndex] = weight;
-        }
-        public static float GetInputWeight<U>(this U playable, int inputIndex) where U : struct, IPlayable
-        {
-            PlayableNode n = N(playable);
-            return inputIndex >= 0 && inputIndex < n.weights.Count ? n.weights[inputIndex] : 0f;
         }
     }
 
@@ -116,7 +105,6 @@ namespace UnityEngine.Animations
         public PlayableHandle GetHandle() => new PlayableHandle { node = n };
         public static AnimationClipPlayable Create(PlayableGraph graph, AnimationClip clip) => new AnimationClipPlayable { n = graph.NewNode(0, new Data { clip = clip }) };
         Data D => (Data)n.payload;
-        public AnimationClip GetAnimationClip() => D.clip;
         public void SetApplyFootIK(bool value) => D.footIK = value;
     }
 
@@ -127,23 +115,11 @@ namespace UnityEngine.Animations
         public PlayableHandle GetHandle() => new PlayableHandle { node = n };
         public static AnimatorControllerPlayable Create(PlayableGraph graph, RuntimeAnimatorController controller) => new AnimatorControllerPlayable { n = graph.NewNode(0, new Data { controller = controller }) };
         Data D { get { if (n == null || !n.Valid) throw new InvalidOperationException("This Playable is invalid."); return (Data)n.payload; } }
-        T Get<T>(int id) => D.values.TryGetValue(id, out var v) && v is T t ? t : default;
-        public void SetFloat(string name, float v) => D.values[Animator.StringToHash(name)] = v;
         public void SetFloat(int id, float v) => D.values[id] = v;
-        public void SetBool(string name, bool v) => D.values[Animator.StringToHash(name)] = v;
         public void SetBool(int id, bool v) => D.values[id] = v;
-        public void SetInteger(string name, int v) => D.values[Animator.StringToHash(name)] = v;
         public void SetInteger(int id, int v) => D.values[id] = v;
         public void SetTrigger(string name) => D.values[Animator.StringToHash(name)] = true;
-        public void SetTrigger(int id) => D.values[id] = true;
-        public float GetFloat(string name) => Get<float>(Animator.StringToHash(name));
-        public float GetFloat(int id) => Get<float>(id);
-        public bool GetBool(string name) => Get<bool>(Animator.StringToHash(name));
-        public bool GetBool(int id) => Get<bool>(id);
-        public int GetInteger(string name) => Get<int>(Animator.StringToHash(name));
-        public int GetInteger(int id) => Get<int>(id);
         public void Play(int stateNameHash, int layer = -1, float normalizedTime = float.NegativeInfinity) { D.state = stateNameHash; if (!float.IsNegativeInfinity(normalizedTime)) D.stateTime = normalizedTime; }
-        public void Play(string stateName, int layer = -1, float normalizedTime = float.NegativeInfinity) => Play(Animator.StringToHash(stateName), layer, normalizedTime);
     }
 
     public struct AnimationPlayableOutput : IPlayableOutput
