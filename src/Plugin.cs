@@ -66,8 +66,9 @@ public sealed class Plugin : BaseUnityPlugin
     void Update()
     {
         PeonsSync.Tick();
+        PlaceCommands.EnsureRegistered(); RouteNet.Tick();
         // A vendor error is logged once
-        try { VendorNet.EnsureRegistered(); PlaceCommands.EnsureRegistered(); RouteNet.Tick(); VendorWindow.Tick(Time.deltaTime); }
+        try { VendorNet.EnsureRegistered(); VendorWindow.Tick(Time.deltaTime); }
         catch (System.Exception e) { if (!_vendorsFailed) Log.LogError($"[vendors] {e}"); _vendorsFailed = true; }
     }
 

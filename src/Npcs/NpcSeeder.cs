@@ -66,8 +66,8 @@ namespace PeonsPeasants.Npcs
             RouteBook book = RouteBookStore.Current;
             List<RouteExtra> extras = book == null ? new List<RouteExtra>()
                 : book.Extras.FindAll(e => NpcTable.ZoneOf(e.X) == zx && NpcTable.ZoneOf(e.Z) == zy);
-            // A zone with no posts returns before counting, so it neither adds to _zones nor uses
-            // up one of the first three log lines.
+            // A zone with neither posts nor extras returns before counting, so it neither adds to
+            // _zones nor uses up one of the first three log lines.
             if (posts.Count == 0 && extras.Count == 0) return;
             // The set is not updated as ZDOs are made, so two posts sharing an id in one zone are
             // both seeded.
