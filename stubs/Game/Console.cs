@@ -78,12 +78,11 @@ public class Console : Terminal
 {
     public static Console instance;
 
-    // A new world: cheats off, no screen open, no button press pending
+    // A new world: cheats off, no button press pending
     private void Awake() {
         instance = this;
         m_cheat = false;
         ZInput.Reset();
-        StoreGui.Hide(); InventoryGui.Hide(); Minimap.Hide(); Menu.Hide();
     }
 
     private void OnDestroy() { if (instance == this) instance = null; }

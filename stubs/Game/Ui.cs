@@ -69,34 +69,26 @@ public class EnvMan : MonoBehaviour
     private void OnDestroy() { if (instance == this) instance = null; }
 }
 
-// The game's own screens: shut unless shown (the host or a test may Show them)
+// The game's own screens: they stay shut in the stand-in world
 public class StoreGui
 {
-    private static bool s_visible;
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public static bool IsVisible() { return s_visible; }
-    public static void Hide() { s_visible = false; }
+    public static bool IsVisible() { return false; }
 }
 
 public class InventoryGui
 {
-    private static bool s_visible;
-    public static bool IsVisible() { return s_visible; }
-    public static void Hide() { s_visible = false; }
+    public static bool IsVisible() { return false; }
 }
 
 public class Minimap
 {
-    private static bool s_open;
-    public static bool IsOpen() { return s_open; }
-    public static void Hide() { s_open = false; }
+    public static bool IsOpen() { return false; }
 }
 
 public class Menu
 {
-    private static bool s_visible;
-    public static bool IsVisible() { return s_visible; }
-    public static void Hide() { s_visible = false; }
+    public static bool IsVisible() { return false; }
 }
 
 // Buttons the host presses: SetButton(name) is down (and held) for the frame that runs next
