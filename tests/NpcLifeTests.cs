@@ -55,6 +55,9 @@ namespace PeonsPeasants.Tests
             Assert.Contains("ashby.baker is given a way", w.Log.ToString());
             Assert.True(Flat(At("ashby.baker"), 14, 28) > 5f);
             Assert.Contains("Rolf the townsman", w.Do("goto 20 20", "pp_npc list"));
+            // Her way may take her past the 30 m that roam lists: walk up to her first.
+            GoTo(w, "ashby.baker");
+            GoTo(w, "ashby.baker");
             Assert.Matches(@"ashby\.baker .*Town r=.*(on a route|asks again)", w.Do("pp_npc roam"));
 
             // The world walker sets off in body while the player is by, and the server moves him once the player is gone.
