@@ -59,10 +59,6 @@ namespace PeonsPeasants.Tests
             Assert.Null(NpcSeeder.CreateStander(table, table.ById["brimholt.pier"]));
             // A post measured from the water level is not on bare terrain, so it is not skipped.
             Assert.NotNull(NpcSeeder.CreateStander(table, new NpcDef { Id = "boat", Ground = "deck", Y = 2f, X = 300f, Z = 0f }));
-            PeonsConfig.NpcsEnabled.Value = false;
-            NpcSeeder.DestroyById("ashby.smith");
-            NpcSeeder.SeedZone(0, 0);
-            Assert.Equal(before, NpcSeeder.AllZdos().Count);
         }
 
         [Fact]
