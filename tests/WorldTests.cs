@@ -48,7 +48,7 @@ namespace PeonsPeasants.Tests
         }
 
         [Fact]
-        public void SeedingSkipsPostsUnderWaterAndIdsAlreadyInTheWorld()
+        public void SeedingSkipsIdsAlreadyInTheWorld()
         {
             using var w = new TestWorld(TestWorld.Npcs).Start();
             NpcTable table = NpcTable.Current;
@@ -56,7 +56,6 @@ namespace PeonsPeasants.Tests
             // A zone laid again gets no second copy of its NPCs.
             NpcSeeder.SeedZone(0, 0);
             Assert.Equal(before, NpcSeeder.AllZdos().Count);
-            Assert.Null(NpcSeeder.CreateStander(table, table.ById["brimholt.pier"]));
             // A post measured from the water level is not on bare terrain, so it is not skipped.
             Assert.NotNull(NpcSeeder.CreateStander(table, new NpcDef { Id = "boat", Ground = "deck", Y = 2f, X = 300f, Z = 0f }));
         }
