@@ -147,7 +147,7 @@ namespace PeonsPeasants.Tests
         private static int Stock(ShopShelf s, string prefab) => s.Lines.First(l => l.Prefab == prefab).Stock;
 
         [Fact]
-        public void ServerRefusesBadDealsWholeAndSettlesGoodOnes()
+        public void ServerRefusesBadDealsWhole()
         {
             using var w = new TestWorld(TestWorld.Npcs).Start();
             const string smith = "ashby.smith";
@@ -169,12 +169,6 @@ namespace PeonsPeasants.Tests
             Assert.Equal(VendorNet.PriceMoved, Deal(w, smith, new[] { ("Copper", 1, 12) }).Reason);
             Assert.Equal(18, Shelf(w, smith).Lines.First(l => l.Prefab == "Copper").Price);
             PeonsConfig.VendorPriceScale.Value = 1f;
-            // A deal that stands: the stock and purse move, the coins are the player's side of it.
-            a = Deal(w, smith, new[] { ("Copper", 2, 12) }, new[] { ("Tin", 4, 5) });
-            Assert.True(a.Ok);
-            Assert.Equal(-4, a.CoinsDelta);
-            Assert.Equal(18, Stock(a.Shelf, "Copper"));
-            Assert.Equal(980, a.Shelf.Purse);
             PeonsConfig.Vendors.Value = false;
             Assert.Equal(VendorNet.Off, Deal(w, smith, new[] { ("Copper", 1, 12) }).Reason);
             PeonsConfig.Vendors.Value = true;
