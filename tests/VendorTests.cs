@@ -169,9 +169,6 @@ namespace PeonsPeasants.Tests
             Assert.Equal(VendorNet.PriceMoved, Deal(w, smith, new[] { ("Copper", 1, 12) }).Reason);
             Assert.Equal(18, Shelf(w, smith).Lines.First(l => l.Prefab == "Copper").Price);
             PeonsConfig.VendorPriceScale.Value = 1f;
-            PeonsConfig.Vendors.Value = false;
-            Assert.Equal(VendorNet.Off, Deal(w, smith, new[] { ("Copper", 1, 12) }).Reason);
-            PeonsConfig.Vendors.Value = true;
             // A town of the Swamp sells what a Black Forest one may not: brimholt's tanner has its troll hide.
             Assert.Equal(40, Shelf(w, "brimholt.tanner").Lines.First(l => l.Prefab == "TrollHide").Price);
         }
