@@ -5,7 +5,7 @@ using Xunit;
 
 namespace PeonsPeasants.Tests
 {
-    // J1, J2, J8: the plug-in loading, its settings, the hammer tool file.
+    // J1: the plug-in loading, its settings.
     public class PluginTests
     {
         [Fact]
