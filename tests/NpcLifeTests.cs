@@ -170,6 +170,10 @@ namespace PeonsPeasants.Tests
             Assert.Equal(0f, wk.X);
             Run(wk, 60, until: k => !k.RouteActive);
             Assert.True(wk.RouteArrived && wk.Hops >= 1 && wk.X > 27f);
+            // Moved off a route part way along, he rests where he is set down.
+            wk.SetRoute(new List<float> { 0, 0, 30, 0 });
+            wk.SetPosition(0, 0, 20, 180);
+            Assert.Equal((0f, 20f), (Run(wk, 0.4f).X, wk.Z));
             // With no ground ahead, three hops that find none give the route up.
             wk = new RoamWalker(new World { ground = (a, b) => a < 3 }, area, 0, 0, 0, 90, Rnd(5), null);
             wk.SetRoute(new List<float> { 0, 0, 30, 0 });

@@ -98,6 +98,7 @@ namespace PeonsPeasants.Npcs
         internal void SetPosition(float x, float y, float z, float yaw)
         {
             X = x; Y = y; Z = z; Yaw = yaw;
+            _route = null;
             _mode = Mode.Rest;
             Speed = 0f;
             _restUntil = _clock + .5f + _rnd() * 2f;
