@@ -89,6 +89,9 @@ internal sealed class NpcProp
         _left = left;
         _shape = shape;
         _along = along;
+        // the hold Attach set, which Follow starts again from each frame
+        _holdRot = holder.localRotation;
+        _holdPos = holder.localPosition;
         // first thing: nothing shows until the job starts holding
         holder.gameObject.SetActive(false);
     }
@@ -436,7 +439,7 @@ internal sealed class NpcProp
             Hand = hand,
             Thumb = inv.MultiplyVector(thumb).normalized,
             Fingers = inv.MultiplyVector(along).normalized,
-            Centre = inv.MultiplyPoint3x4(pc + along * GripAlong + fingers * GripIn)
+            Centre = inv.MultiplyPoint3x4(pc + along * GripAlong + thumb * GripIn)
         };
     }
 
@@ -448,6 +451,8 @@ internal sealed class NpcProp
     private readonly Grip _left;
     private readonly Shape _shape;
     private readonly float _along;
+    private readonly Quaternion _holdRot;
+    private readonly Vector3 _holdPos;
 
     private readonly bool _hangs;  // the head swings free below the grip
     private Vector3 _bob;   // where the head hangs, in world space
@@ -506,6 +511,9 @@ internal sealed class NpcProp
     {
         if (_hangs) { Hang(); return; }
         if (_left == null || _holder == null || _shown < 0.02f || !_holder.gameObject.activeSelf) return;
+        // back to the base hold first, so the turn does not build on the last frame's
+        _holder.localRotation = _holdRot;
+        _holder.localPosition = _holdPos;
         var pr = _right.Hand.TransformPoint(_right.Centre);
         var pl = _left.Hand.TransformPoint(_left.Centre);
         float hands = (pl - pr).magnitude;
