@@ -146,7 +146,7 @@ internal static class NpcCommands
         var player = Player.m_localPlayer;
         if (player == null) { Say(args, "no local player"); return; }
         var range = 40f;
-        if (args.Length > 2) float.TryParse(args[2], NumberStyles.Float, Inv, out range);
+        if (args.Length > 2 && float.TryParse(args[2], NumberStyles.Float, Inv, out var m)) range = m;
         var near = PeonsNpcs.Near(player.transform.position, range);
         Say(args, $"{near.Count} town NPC(s) within {range:0} m ({PeonsNpc.Live.Count} loaded on this client):");
         // At most 60 rows are printed; any beyond that are only counted.
@@ -164,7 +164,7 @@ internal static class NpcCommands
         var player = Player.m_localPlayer;
         if (player == null) { Say(args, "no local player"); return; }
         var range = 30f;
-        if (args.Length > 2) float.TryParse(args[2], NumberStyles.Float, Inv, out range);
+        if (args.Length > 2 && float.TryParse(args[2], NumberStyles.Float, Inv, out var m)) range = m;
         // The null test also drops entries whose Unity object has been destroyed.
         var live = PeonsNpc.Live.Where(n => n != null && Vector3.Distance(n.transform.position, player.transform.position) <= range)
                                 .OrderBy(n => Vector3.Distance(n.transform.position, player.transform.position)).ToList();
