@@ -244,8 +244,9 @@ namespace PeonsPeasants.Npcs
                 ZDOMan.instance.DestroyZDO(z);
                 changed++;
             }
-            // The id cache still names the removed ones: cleared.
+            // The id cache still names the removed ones: cleared, and the next lookup scans again.
             IdCache.Clear();
+            _scanned = -100f;
             return changed;
         }
 
@@ -281,7 +282,8 @@ namespace PeonsPeasants.Npcs
         private static readonly Dictionary<string, ZDOID> IdCache
             = new Dictionary<string, ZDOID>(StringComparer.Ordinal);
         /// <summary>
-        /// Starts 100 s in the past so the first lookup always scans.
+        /// Starts 100 s in the past, and is put back there when NPCs are removed, so the next
+        /// lookup always scans.
         /// </summary>
         private static float _scanned = -100f;
 
@@ -341,6 +343,7 @@ namespace PeonsPeasants.Npcs
                 changed++;
             }
             IdCache.Clear();   // never leave an id pointing at a removed ZDO
+            _scanned = -100f;  // and the next lookup scans again
             return changed;
         }
 
@@ -356,6 +359,7 @@ namespace PeonsPeasants.Npcs
                 changed++;
             }
             IdCache.Clear();   // never leave an id pointing at a removed ZDO
+            _scanned = -100f;  // and the next lookup scans again
             return changed;
         }
     }
