@@ -170,8 +170,8 @@ internal sealed class RouteBook
         for (var i = 0; i < n; i++) { dist[i] = float.MaxValue; via[i] = -1; prev[i] = -1; }
         dist[start.A] = snap.S; via[start.A] = -2;
         dist[start.B] = start.Len - snap.S; via[start.B] = -3;
-        // If both ends are the same node, the shorter of the two seeds is kept.
-        if (start.A == start.B) dist[start.B] = Math.Min(dist[start.B], dist[start.A]);
+        // If both ends are the same node, the shorter of the two seeds is kept, with its marker.
+        if (start.A == start.B && snap.S < dist[start.B]) { dist[start.B] = snap.S; via[start.B] = -2; }
 
         for (var k = 0; k < n; k++)
         {
