@@ -425,12 +425,8 @@ internal sealed class NpcProp
         var pc = handM.MultiplyPoint3x4(Vector3.zero);
         var wrist = foreM.MultiplyPoint3x4(Vector3.zero);
         var along = (pc - wrist).normalized;
-        // the thumb's side is forward off the line; the fingers' side is across both, downward
+        // the thumb's side is forward off the line
         var thumb = Vector3.ProjectOnPlane(Vector3.forward, along).normalized;
-        var fingers = Vector3.Cross(along, thumb).normalized;
-        // The fingers' side is flipped to point downward in the root's frame, whichever way the
-        // cross product came out.
-        if (fingers.y > 0f) fingers = -fingers;
         // Grip directions and Centre are stored in the hand's bind frame, so they follow the live
         // hand bone as it animates.
         var inv = handM.inverse;
