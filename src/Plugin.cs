@@ -12,7 +12,7 @@ using PeonsPeasants.Vendors;
 [BepInDependency("BetterContinents", BepInDependency.DependencyFlags.SoftDependency)]
 [BepInDependency("com.weldevex.betterworlds", BepInDependency.DependencyFlags.SoftDependency)]
 // Infinity Hammer: the peon place tools (see Write Hammer Tools)
-[BepInDependency("infinity_hammer", BepInDependency.DependencyFlags.SoftDependency)]
+[BepInDependency(HammerBridge.Guid, BepInDependency.DependencyFlags.SoftDependency)]
 [BepInIncompatibility("weldevex.valtimaonline")]
 public sealed class Plugin : BaseUnityPlugin
 {

@@ -25,7 +25,7 @@ namespace PeonsPeasants.Npcs
         /// The file sits directly in the BepInEx config folder, next to Infinity Hammer's own
         /// infinity_tools.yaml.
         /// </summary>
-        internal static string ToolFilePath => Path.Combine(Paths.ConfigPath, "infinity_tools_peonspeasants.yaml");
+        internal static string ToolFilePath => Path.Combine(Paths.ConfigPath, HammerTools.FileName);
 
         /// While we hold the file (first line is our marker), it is rewritten whenever its content changes.
         internal static void EnsureToolFile()
@@ -47,7 +47,7 @@ namespace PeonsPeasants.Npcs
                     // characters. If HammerTools.Build ever stops starting its output with this
                     // marker, the next run treats our own file as hand edited and never rewrites
                     // it again.
-                    if (!onDisk.StartsWith("# Managed by Peons & Peasants", StringComparison.Ordinal))
+                    if (!onDisk.StartsWith(HammerTools.ManagedMarker, StringComparison.Ordinal))
                     {
                         Plugin.Log.LogInfo("[place] infinity_tools_peonspeasants.yaml has been taken over by hand (no '# Managed by Peons & Peasants' first line): left alone");
                         return;
@@ -61,7 +61,7 @@ namespace PeonsPeasants.Npcs
                 File.WriteAllText(path, content);
                 Plugin.Log.LogInfo($"[place] wrote the Infinity Hammer townsfolk tools to {path}");
             }
-            catch (Exception w) { Plugin.Log.LogWarning($"[place] could not write the Infinity Hammer tool file (pp_here still places people): {w.Message}"); }
+            catch (Exception e) { Plugin.Log.LogWarning($"[place] could not write the Infinity Hammer tool file (pp_here still places people): {e.Message}"); }
         }
 
         /// <summary>
@@ -70,7 +70,7 @@ namespace PeonsPeasants.Npcs
         /// </summary>
         internal static List<RoleTool> RoleTools()
         {
-            var os = new List<RoleTool>();
+            var tools = new List<RoleTool>();
             // When no vendor table is loaded, Placeable is handed null in place of the role keys.
             foreach (string role in RoleCatalog.Placeable(VendorTable.Current != null ? VendorTable.Current.roles.Keys : null))
             {
@@ -83,9 +83,9 @@ namespace PeonsPeasants.Npcs
                     t.Sells.Add(string.IsNullOrEmpty(row.name) ? row.prefab : row.name);
                 }
                 // A role with no stock still gets a tool, with an empty Sells list.
-                os.Add(t);
+                tools.Add(t);
             }
-            return os;
+            return tools;
         }
 
         /// <summary>
@@ -138,178 +138,11 @@ namespace PeonsPeasants.Npcs
                     Directory.CreateDirectory(Path.GetDirectoryName(destPath));
                     // Reached only when both places are missing or empty, so at most an empty file
                     // is overwritten here, never a default that has content.
-                    File.WriteAllText(destPath, InfinityHammerDefaultTools);
+                    File.WriteAllText(destPath, HammerTools.DefaultInfinityHammerToolsYaml);
                     Plugin.Log.LogInfo("[place] wrote Infinity Hammer's default infinity_tools.yaml, so its own tools are not hidden by ours");
                 }
             }
-            catch (Exception w) { Plugin.Log.LogWarning($"[place] could not check or seed the default infinity_tools.yaml: {w.Message}"); }
+            catch (Exception e) { Plugin.Log.LogWarning($"[place] could not check or seed the default infinity_tools.yaml: {e.Message}"); }
         }
-
-        /// <summary>
-        /// Infinity Hammer's default tool tree, written when its own code could not write it.
-        /// </summary>
-        private const string InfinityHammerDefaultTools =
-            "hammer:\n" +
-            "- name: Pipette\n" +
-            "  description: |-\n" +
-            "    Press <mod1> to pick up.\n" +
-            "    Press <mod2> to freeze.\n" +
-            "  icon: hammer\n" +
-            "  command: hammer pick=<mod1> freeze=<mod2>\n" +
-            "  index: 1\n" +
-            "- name: Building pipette\n" +
-            "  description: |-\n" +
-            "    Select entire buildings.\n" +
-            "    Press <mod1> to pick up.\n" +
-            "    Press <mod2> to freeze.\n" +
-            "  icon: hammer\n" +
-            "  command: hammer connect pick=<mod1> freeze=<mod2>\n" +
-            "- name: Area pipette\n" +
-            "  description: |-\n" +
-            "    Select multiple objects.\n" +
-            "    Press <mod1> to pick up.\n" +
-            "    Press <mod2> to freeze.\n" +
-            "  icon: hammer\n" +
-            "  command: hammer pick=<mod1> freeze=<mod2> height=<h> <area>\n" +
-            "  initialHeight: 0\n" +
-            "  highlight: true\n" +
-            "hoe:\n" +
-            "- name: Level\n" +
-            "  description: |-\n" +
-            "    Flattens terrain.\n" +
-            "    Hold <mod1> to smooth.\n" +
-            "    Hold <mod2> for free mode.\n" +
-            "    Hold <alt> for player height.\n" +
-            "  icon: mud_road\n" +
-            "  command: terrain level smooth=<mod1>?.5:0 <area>\n" +
-            "  index: 10\n" +
-            "  terrainGrid: -<mod2>\n" +
-            "  playerHeight: <alt>\n" +
-            "- name: Raise\n" +
-            "  description: |-\n" +
-            "    Raises terrain.\n" +
-            "    Hold <mod1> to smooth.\n" +
-            "    Hold <mod2> for free mode.\n" +
-            "  icon: raise\n" +
-            "  command: terrain raise=<h> smooth=<mod1>?.5:0 <area>\n" +
-            "  initialHeight: 0.2\n" +
-            "  terrainGrid: -<mod2>\n" +
-            "  snapGround : true\n" +
-            "- name: Pave\n" +
-            "  description: |-\n" +
-            "    Paves terrain.\n" +
-            "    Hold <mod1> for single use.\n" +
-            "    Hold <mod2> for free mode.\n" +
-            "  icon: paved_road\n" +
-            "  command: terrain paint=paved <area>\n" +
-            "  continuous: -<mod1>\n" +
-            "  terrainGrid: -<mod2>\n" +
-            "  snapGround : true\n" +
-            "- name: Grass\n" +
-            "  description: |-\n" +
-            "    Grass.\n" +
-            "    Hold <mod1> for single use.\n" +
-            "    Hold <mod2> for free mode.\n" +
-            "  icon: replant\n" +
-            "  command: terrain paint=grass <area>\n" +
-            "  continuous: -<mod1>\n" +
-            "  terrainGrid: -<mod2>\n" +
-            "  snapGround : true\n" +
-            "- name: Dirt\n" +
-            "  description: |-\n" +
-            "    Dirt.\n" +
-            "    Hold <mod1> for single use.\n" +
-            "    Hold <mod2> for free mode.\n" +
-            "  icon: Hoe\n" +
-            "  command: terrain paint=dirt <area>\n" +
-            "  continuous: -<mod1>\n" +
-            "  terrainGrid: -<mod2>\n" +
-            "  snapGround : true\n" +
-            "- name: Cultivate\n" +
-            "  description: |-\n" +
-            "    Cultivates terrain.\n" +
-            "    Hold <mod1> for single use.\n" +
-            "    Hold <mod2> for free mode.\n" +
-            "  icon: cultivate\n" +
-            "  command: terrain paint=cultivated <area>\n" +
-            "  continuous: -<mod1>\n" +
-            "  terrainGrid: -<mod2>\n" +
-            "  snapGround : true\n" +
-            "- name: DarkGrass\n" +
-            "  description: |-\n" +
-            "    Dark Grass.\n" +
-            "    Hold <mod1> for single use.\n" +
-            "    Hold <mod2> for free mode.\n" +
-            "  icon: trophyabomination\n" +
-            "  command: terrain paint=grass_dark <area>\n" +
-            "  continuous: -<mod1>\n" +
-            "  terrainGrid: -<mod2>\n" +
-            "  snapGround : true\n" +
-            "- name: PatchyGrass\n" +
-            "  description: |-\n" +
-            "    Patchy Grass.\n" +
-            "    Hold <mod1> for single use.\n" +
-            "    Hold <mod2> for free mode.\n" +
-            "  icon: iron_wall_2x2\n" +
-            "  command: terrain paint=patches <area>\n" +
-            "  continuous: -<mod1>\n" +
-            "  terrainGrid: -<mod2>\n" +
-            "  snapGround : true\n" +
-            "- name: MossyPaving\n" +
-            "  description: |-\n" +
-            "    Paving with moss.\n" +
-            "    Hold <mod1> for single use.\n" +
-            "    Hold <mod2> for free mode.\n" +
-            "  icon: trophygreydwarfshaman\n" +
-            "  command: terrain paint=paved_moss <area>\n" +
-            "  continuous: -<mod1>\n" +
-            "  terrainGrid: -<mod2>\n" +
-            "  snapGround : true\n" +
-            "- name: DarkPaving\n" +
-            "  description: |-\n" +
-            "    Dark Paving.\n" +
-            "    Hold <mod1> for single use.\n" +
-            "    Hold <mod2> for free mode.\n" +
-            "  icon: tar\n" +
-            "  command: terrain paint=paved_dark <area>\n" +
-            "  continuous: -<mod1>\n" +
-            "  terrainGrid: -<mod2>\n" +
-            "  snapGround : true\n" +
-            "- name: Reset\n" +
-            "  description: |-\n" +
-            "    Resets terrain.\n" +
-            "    Hold <mod1> for single use.\n" +
-            "    Hold <mod2> for free mode.\n" +
-            "  icon: Hoe\n" +
-            "  command: terrain reset <area>\n" +
-            "  continuous: -<mod1>\n" +
-            "  terrainGrid: -<mod2>\n" +
-            "  snapGround : true\n" +
-            "- name: Slope\n" +
-            "  description: Slope between you and aim point.\n" +
-            "  icon: wood_wall_roof_45\n" +
-            "  command: terrain slope <to>\n" +
-            "  targetEdge: true\n" +
-            "  initialShape: rectangle\n" +
-            "- name: Remove\n" +
-            "  description: |-\n" +
-            "    Removes objects.\n" +
-            "    Hold <mod1> to also reset the terrain.\n" +
-            "  icon: softdeath\n" +
-            "  commands:\n" +
-            "  - command: object remove id=* <area>\n" +
-            "  - command: terrain reset <area>\n" +
-            "    keys: <mod1>\n" +
-            "  highlight: true\n" +
-            "- name: Tame\n" +
-            "  description: |-\n" +
-            "    Tames creatures.\n" +
-            "    Hold <mod1> to untame\n" +
-            "  icon: Carrot\n" +
-            "  commands:\n" +
-            "  - command: object tame <area>\n" +
-            "    keys: -<mod1>\n" +
-            "  - command: object wild <area>\n" +
-            "    keys: <mod1>\n";
     }
 }
