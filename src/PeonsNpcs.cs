@@ -51,7 +51,7 @@ namespace PeonsPeasants
 
     public static class PeonsNpcs
     {
-        public const string IdKey = "PeonsPeasants_NpcId";
+        public const string IdKey = NpcKeys.Id;
 
         public static event Action<NpcRef, bool> Interacted;
 

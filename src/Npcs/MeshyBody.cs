@@ -235,7 +235,7 @@ namespace PeonsPeasants.Npcs
                 }
                 Vector3 home = _wokeAt;
                 if (_nview != null && _nview.IsValid())
-                    home = _nview.GetZDO().GetVec3("PeonsPeasants_RoamHome", _wokeAt);
+                    home = _nview.GetZDO().GetVec3(NpcKeys.RoamHome, _wokeAt);
                 // Only horizontal distance counts, so standing on a floor above the home still
                 // counts as at the post.
                 _atPost = Utils.DistanceXZ(home, root.position) <= PostRadius;

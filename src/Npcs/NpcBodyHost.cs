@@ -25,7 +25,7 @@ namespace PeonsPeasants.Npcs
                 var nview = Root.GetComponent<ZNetView>();
                 // The id is empty, never null, when the view is missing, invalid, or carries no
                 // id.
-                return nview != null && nview.IsValid() ? nview.GetZDO().GetString("PeonsPeasants_NpcId", "") : "";
+                return nview != null && nview.IsValid() ? nview.GetZDO().GetString(NpcKeys.Id, "") : "";
             }
         }
 

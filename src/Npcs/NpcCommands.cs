@@ -135,7 +135,7 @@ internal static class NpcCommands
             var name = args.Length > 6 ? string.Join(" ", args.Args.Skip(6)) : "Test";
             var zdo = NpcSeeder.CreateTest(args[1].ToLowerInvariant(), at, yaw, name);
             Say(args, zdo != null
-                ? $"made {zdo.GetString("PeonsPeasants_NpcId", "?")} ({zdo.GetString("PeonsPeasants_Role", "?")}) at {at}; ZDO {zdo.m_uid}"
+                ? $"made {zdo.GetString(NpcKeys.Id, "?")} ({zdo.GetString(NpcKeys.Role, "?")}) at {at}; ZDO {zdo.m_uid}"
                 : "no NPC made: the prefab is not registered (see the log)");
         }
         catch (Exception ex) { Say(args, "pp_npc_at: " + ex.Message); }
@@ -190,9 +190,9 @@ internal static class NpcCommands
         {
             // Every prefab other than Stander is counted under the female name.
             var kind = zdo.GetPrefab() == NpcPrefabHash.Stander
-                ? "PeonsPeasants_Stander"
-                : "PeonsPeasants_StanderFemale";
-            if (zdo.GetBool("PeonsPeasants_NpcTest", false)) kind += " (test)";
+                ? NpcKeys.Stander
+                : NpcKeys.StanderFemale;
+            if (zdo.GetBool(NpcKeys.Test, false)) kind += " (test)";
             // The sorted dictionary keeps the summary in the same alphabetical order every time.
             counts[kind] = counts.TryGetValue(kind, out var c) ? c + 1 : 1;
         }

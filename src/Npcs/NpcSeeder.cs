@@ -104,7 +104,7 @@ namespace PeonsPeasants.Npcs
             ZDOMan.instance.FindSectorObjects(new Vector2s(zx, zy), new SimulationDistance(0, 0, true),
                 found, null);
             foreach (ZDO z in found)
-                if (IsNpcPrefab(z.GetPrefab())) ids.Add(z.GetString("PeonsPeasants_NpcId", ""));
+                if (IsNpcPrefab(z.GetPrefab())) ids.Add(z.GetString(NpcKeys.Id, ""));
             return ids;
         }
 
@@ -172,20 +172,20 @@ namespace PeonsPeasants.Npcs
                 Plugin.Log.LogWarning($"[npcs] {d.Id} would stand under water at ({d.X:0}, {d.Z:0}): not seeded");
                 return null;
             }
-            return Author(d.Female ? "PeonsPeasants_StanderFemale" : "PeonsPeasants_Stander",
+            return Author(d.Female ? NpcKeys.StanderFemale : NpcKeys.Stander,
                 new Vector3(d.X, y, d.Z), d.Yaw, z =>
             {
-                z.Set("PeonsPeasants_NpcId", d.Id);
-                z.Set("PeonsPeasants_Name", d.Name);
-                z.Set("PeonsPeasants_Title", d.Title);
-                z.Set("PeonsPeasants_Role", d.Role);
-                z.Set("PeonsPeasants_Town", d.Town);
-                z.Set("PeonsPeasants_Body", d.Body);
-                z.Set("PeonsPeasants_Family", d.Family);
-                z.Set("PeonsPeasants_Female", d.Female);
-                z.Set("PeonsPeasants_Ground", d.Ground);
+                z.Set(NpcKeys.Id, d.Id);
+                z.Set(NpcKeys.Name, d.Name);
+                z.Set(NpcKeys.Title, d.Title);
+                z.Set(NpcKeys.Role, d.Role);
+                z.Set(NpcKeys.Town, d.Town);
+                z.Set(NpcKeys.Body, d.Body);
+                z.Set(NpcKeys.Family, d.Family);
+                z.Set(NpcKeys.Female, d.Female);
+                z.Set(NpcKeys.Ground, d.Ground);
                 // The table's revision the NPC was seeded from.
-                z.Set("PeonsPeasants_Rev", table != null ? table.Revision : 0);
+                z.Set(NpcKeys.Rev, table != null ? table.Revision : 0);
                 NpcMotion.Write(z, table, d);
             });
         }
@@ -208,26 +208,26 @@ namespace PeonsPeasants.Npcs
                     hash *= 16777619;
                 }
             }
-            return Author(e.Female ? "PeonsPeasants_StanderFemale" : "PeonsPeasants_Stander",
+            return Author(e.Female ? NpcKeys.StanderFemale : NpcKeys.Stander,
                 new Vector3(e.X, y, e.Z), (float)(hash % 360),
                 z =>
                 {
-                    z.Set("PeonsPeasants_NpcId", e.Id);
-                    z.Set("PeonsPeasants_Name", TownsfolkNames.For(e.Id, e.Female));
-                    z.Set("PeonsPeasants_Title", e.Female ? "the townswoman" : "the townsman");
-                    z.Set("PeonsPeasants_Role", "Townsperson");
-                    z.Set("PeonsPeasants_Town", e.Town);
-                    z.Set("PeonsPeasants_Body", e.Female ? "commoner_f" : "commoner_m");
-                    z.Set("PeonsPeasants_Family", "Townsperson");
-                    z.Set("PeonsPeasants_Female", e.Female);
-                    z.Set("PeonsPeasants_Ground", "terrain");
-                    z.Set("PeonsPeasants_Rev", table != null ? table.Revision : 0);
-                    z.Set("PeonsPeasants_NpcExtra", true);
+                    z.Set(NpcKeys.Id, e.Id);
+                    z.Set(NpcKeys.Name, TownsfolkNames.For(e.Id, e.Female));
+                    z.Set(NpcKeys.Title, e.Female ? "the townswoman" : "the townsman");
+                    z.Set(NpcKeys.Role, "Townsperson");
+                    z.Set(NpcKeys.Town, e.Town);
+                    z.Set(NpcKeys.Body, e.Female ? "commoner_f" : "commoner_m");
+                    z.Set(NpcKeys.Family, "Townsperson");
+                    z.Set(NpcKeys.Female, e.Female);
+                    z.Set(NpcKeys.Ground, "terrain");
+                    z.Set(NpcKeys.Rev, table != null ? table.Revision : 0);
+                    z.Set(NpcKeys.Extra, true);
                     // They wander within a few metres of where they stand.
-                    z.Set("PeonsPeasants_RoamKind", 3);
-                    z.Set("PeonsPeasants_Roam", 4f);
-                    z.Set("PeonsPeasants_RoamHome", new Vector3(e.X, y, e.Z));
-                    z.Set("PeonsPeasants_RoamRev", 2);
+                    z.Set(NpcKeys.RoamKind, (int)RoamKind.Town);
+                    z.Set(NpcKeys.Roam, 4f);
+                    z.Set(NpcKeys.RoamHome, new Vector3(e.X, y, e.Z));
+                    z.Set(NpcKeys.RoamRev, RoamRules.Revision);
                 });
         }
 
@@ -237,8 +237,8 @@ namespace PeonsPeasants.Npcs
             int changed = 0;
             foreach (ZDO z in AllZdos())
             {
-                if (!z.GetBool("PeonsPeasants_NpcExtra", false)) continue;
-                if (keep != null && keep(z.GetString("PeonsPeasants_NpcId", ""))) continue;
+                if (!z.GetBool(NpcKeys.Extra, false)) continue;
+                if (keep != null && keep(z.GetString(NpcKeys.Id, ""))) continue;
                 // Each ZDO is claimed for this session before it is destroyed.
                 z.SetOwner(ZDOMan.GetSessionID());
                 ZDOMan.instance.DestroyZDO(z);
@@ -259,20 +259,20 @@ namespace PeonsPeasants.Npcs
             string id = "test." + (DateTime.UtcNow.Ticks / 10000L % 1000000L);
             // Any other kind, including null, gives a male tester.
             bool female = kind == "female" || kind == "f";
-            return Author(female ? "PeonsPeasants_StanderFemale" : "PeonsPeasants_Stander", pos, yaw,
+            return Author(female ? NpcKeys.StanderFemale : NpcKeys.Stander, pos, yaw,
                 z =>
                 {
-                    z.Set("PeonsPeasants_NpcId", id);
-                    z.Set("PeonsPeasants_Name", name);
-                    z.Set("PeonsPeasants_Title", "the tester");
-                    z.Set("PeonsPeasants_Role", "Tester");
-                    z.Set("PeonsPeasants_Town", "test");
-                    z.Set("PeonsPeasants_Family", "Services");
-                    z.Set("PeonsPeasants_Body", female ? "commoner_f" : "commoner_m");
-                    z.Set("PeonsPeasants_Female", female);
-                    z.Set("PeonsPeasants_Ground", "terrain");
-                    z.Set("PeonsPeasants_NpcTest", true);
-                    z.Set("PeonsPeasants_Rev", 0);
+                    z.Set(NpcKeys.Id, id);
+                    z.Set(NpcKeys.Name, name);
+                    z.Set(NpcKeys.Title, "the tester");
+                    z.Set(NpcKeys.Role, "Tester");
+                    z.Set(NpcKeys.Town, "test");
+                    z.Set(NpcKeys.Family, "Services");
+                    z.Set(NpcKeys.Body, female ? "commoner_f" : "commoner_m");
+                    z.Set(NpcKeys.Female, female);
+                    z.Set(NpcKeys.Ground, "terrain");
+                    z.Set(NpcKeys.Test, true);
+                    z.Set(NpcKeys.Rev, 0);
                 });
         }
 
@@ -309,7 +309,7 @@ namespace PeonsPeasants.Npcs
             foreach (ZDO z in ZDOMan.instance.m_objectsByID.Values)
             {
                 if (!IsNpcPrefab(z.GetPrefab())) continue;
-                string i = z.GetString("PeonsPeasants_NpcId", "");
+                string i = z.GetString(NpcKeys.Id, "");
                 // NPCs with no id are left out; when two share an id, the last one enumerated
                 // wins.
                 if (i.Length > 0) IdCache[i] = z.m_uid;
@@ -336,7 +336,7 @@ namespace PeonsPeasants.Npcs
             int changed = 0;
             foreach (ZDO z in AllZdos())
             {
-                if (!string.Equals(z.GetString("PeonsPeasants_NpcId", ""), id, StringComparison.Ordinal))
+                if (!string.Equals(z.GetString(NpcKeys.Id, ""), id, StringComparison.Ordinal))
                     continue;
                 z.SetOwner(ZDOMan.GetSessionID());
                 ZDOMan.instance.DestroyZDO(z);
@@ -353,7 +353,7 @@ namespace PeonsPeasants.Npcs
             int changed = 0;
             foreach (ZDO z in AllZdos())
             {
-                if (!z.GetBool("PeonsPeasants_NpcTest", false)) continue;
+                if (!z.GetBool(NpcKeys.Test, false)) continue;
                 z.SetOwner(ZDOMan.GetSessionID());
                 ZDOMan.instance.DestroyZDO(z);
                 changed++;

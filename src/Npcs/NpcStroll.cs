@@ -204,17 +204,17 @@ namespace PeonsPeasants.Npcs
             _recheck = Time.time + 1f;
             // A revision below 1 means nothing has been scripted yet, so it is asked again next
             // second.
-            if (z.GetInt("PeonsPeasants_RoamRev", 0) < 1) return false;
+            if (z.GetInt(NpcKeys.RoamRev, 0) < 1) return false;
 
-            int kind = z.GetInt("PeonsPeasants_RoamKind", 0);
-            float m = z.GetFloat("PeonsPeasants_Roam", 0f);
+            int kind = z.GetInt(NpcKeys.RoamKind, 0);
+            float m = z.GetFloat(NpcKeys.Roam, 0f);
             // No kind, or less than 1 m of room, leaves it standing, and it keeps being polled.
             if (kind <= 0 || m < 1f) return false;
 
             _kind = (RoamKind)kind;
             _uoRadius = m;
             // With no scripted home, where it stands now is used.
-            _home = z.GetVec3("PeonsPeasants_RoamHome", transform.position);
+            _home = z.GetVec3(NpcKeys.RoamHome, transform.position);
             _known = true;
             _canWalk = _npc.EnsureWalk();
             return true;
@@ -451,7 +451,7 @@ namespace PeonsPeasants.Npcs
             // Only a change of more than 0.1 m/s (0.01 squared) is written.
             if ((vel - _sentVel).sqrMagnitude > 0.01f)
             {
-                z.Set("PeonsPeasants_RoamVel", vel);
+                z.Set(NpcKeys.RoamVel, vel);
                 _sentVel = vel;
             }
             _sentPos = pos;
@@ -583,7 +583,7 @@ namespace PeonsPeasants.Npcs
             }
             // The aim runs ahead along the sent velocity for the time since the last new data, at
             // most 0.6 s: at 1.5 m/s, 0.4 s after an update, it is 0.6 m past the sent position.
-            Vector3 target = z.GetPosition() + z.GetVec3("PeonsPeasants_RoamVel", Vector3.zero) * Mathf.Min(Time.time - _seenAt, 0.6f);
+            Vector3 target = z.GetPosition() + z.GetVec3(NpcKeys.RoamVel, Vector3.zero) * Mathf.Min(Time.time - _seenAt, 0.6f);
             Vector3 cur = transform.position;
             // A gap over 6 m (36 squared) is jumped at once; a smaller one closes by 1 - e^(-14
             // dt) of itself each frame, about 20% at 60 fps, so the easing is the same at any

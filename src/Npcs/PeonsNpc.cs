@@ -83,15 +83,15 @@ namespace PeonsPeasants.Npcs
             ZDO z = (_nview != null ? _nview.GetZDO() : null) ?? ZNetView.m_initZDO;
             // Without a ZDO the id stays empty: no body, no hover verb, no talking.
             if (z == null) return;
-            _id = z.GetString("PeonsPeasants_NpcId", "");
-            _name = z.GetString("PeonsPeasants_Name", "");
-            _title = z.GetString("PeonsPeasants_Title", "");
-            _role = z.GetString("PeonsPeasants_Role", "");
-            _town = z.GetString("PeonsPeasants_Town", "");
-            _body = z.GetString("PeonsPeasants_Body", "");
-            _family = z.GetString("PeonsPeasants_Family", "");
-            _ground = z.GetString("PeonsPeasants_Ground", "terrain");
-            _female = z.GetBool("PeonsPeasants_Female", false);
+            _id = z.GetString(NpcKeys.Id, "");
+            _name = z.GetString(NpcKeys.Name, "");
+            _title = z.GetString(NpcKeys.Title, "");
+            _role = z.GetString(NpcKeys.Role, "");
+            _town = z.GetString(NpcKeys.Town, "");
+            _body = z.GetString(NpcKeys.Body, "");
+            _family = z.GetString(NpcKeys.Family, "");
+            _ground = z.GetString(NpcKeys.Ground, "terrain");
+            _female = z.GetBool(NpcKeys.Female, false);
         }
 
         private void Start()

@@ -234,15 +234,15 @@ namespace PeonsPeasants.Npcs
                         st.LastAdvance = now;
                         continue;
                     }
-                    // Only walkers whose roam kind is 4 are moved by the server.
-                    if (z.GetInt("PeonsPeasants_RoamKind", 0) != 4)
+                    // Only walkers whose roam kind is World are moved by the server.
+                    if (z.GetInt(NpcKeys.RoamKind, 0) != (int)RoamKind.World)
                         continue;
 
                     var at = z.GetPosition();
                     float x = at.x, zz = at.z;
                     // Picks up the goal stored on the ZDO, so a walker another machine ran resumes
                     // its way.
-                    st.Sync(book, now, x, zz, z.GetString("PeonsPeasants_RouteGoal", ""), Rnd);
+                    st.Sync(book, now, x, zz, z.GetString(NpcKeys.RouteGoal, ""), Rnd);
 
                     if (!st.Advance(book, now, NpcMoveConfig.WalkerPace.Value, RestMin * RestScale, RestMax * RestScale,
                         120f, Rnd, ref x, ref zz, out float yaw))
@@ -321,7 +321,7 @@ namespace PeonsPeasants.Npcs
                 z.SetOwner(me);
             z.SetPosition(new Vector3(x, gy, zz));
             z.SetRotation(Quaternion.Euler(0f, yaw, 0f));
-            z.Set("PeonsPeasants_RouteGoal", st.GoalTown ?? "");
+            z.Set(NpcKeys.RouteGoal, st.GoalTown ?? "");
             // Given back if it was taken here, so the walker is left unowned as it was.
             if (!isOwner)
                 z.SetOwner(0L);

@@ -20,7 +20,7 @@ internal static class VendorClient
         if (ZRoutedRpc.instance == null) return;
         var pkg = new ZPackage();
         pkg.Write(npcId);
-        ZRoutedRpc.instance.InvokeRoutedRPC("PeonsPeasants_ShopOpen", pkg);
+        ZRoutedRpc.instance.InvokeRoutedRPC(VendorNet.OpenRpc, pkg);
     }
 
     // `sending` runs with the deal's number before it is sent
@@ -30,7 +30,7 @@ internal static class VendorClient
         d.Nonce = ++s_nonce;
         sending?.Invoke(d.Nonce);
         // With no routed RPC the deal is never sent, but its nonce is still returned.
-        ZRoutedRpc.instance?.InvokeRoutedRPC("PeonsPeasants_ShopDeal", d.Pack());
+        ZRoutedRpc.instance?.InvokeRoutedRPC(VendorNet.DealRpc, d.Pack());
         return d.Nonce;
     }
 
