@@ -11,11 +11,11 @@ internal static class PeonsSync
 {
     /// <summary>
     /// IsLocked: only admins change the synced values. ModRequired false lets players without the
-    /// mod join. The version also appears in Plugin; keep them alike.
+    /// mod join. The version is PeonsBuild.Version, as in Plugin.
     /// </summary>
     internal static readonly ServerSync.ConfigSync Instance =
         new ServerSync.ConfigSync(Plugin.Guid) {
-            DisplayName = "Peons & Peasants", CurrentVersion = "0.1.1", ModRequired = false, IsLocked = true
+            DisplayName = Plugin.Name, CurrentVersion = PeonsBuild.Version, ModRequired = false, IsLocked = true
         };
 
     // The entries that stay on the machine: what a client's town wears and
@@ -36,7 +36,7 @@ internal static class PeonsSync
         s_cfg = cfg;
         MethodInfo add = typeof(ServerSync.ConfigSync).GetMethod("AddConfigEntry");
         int n = 0, kept = 0;
-        foreach (ConfigDefinition d in new System.Collections.Generic.List<ConfigDefinition>(cfg.Keys)) {
+        foreach (ConfigDefinition d in new List<ConfigDefinition>(cfg.Keys)) {
             if (IsLocal(d)) { kept++; continue; }
             ConfigEntryBase e = cfg[d];
             add.MakeGenericMethod(e.SettingType).Invoke(Instance, new object[] { e });

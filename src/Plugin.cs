@@ -8,7 +8,7 @@ using PeonsPeasants.Npcs;
 using PeonsPeasants.Vendors;
 
 // Peons & Peasants: town NPCs and the vendors among them.
-[BepInPlugin(Guid, Name, "0.1.1")]
+[BepInPlugin(Guid, Name, PeonsBuild.Version)]
 [BepInDependency("BetterContinents", BepInDependency.DependencyFlags.SoftDependency)]
 [BepInDependency("com.weldevex.betterworlds", BepInDependency.DependencyFlags.SoftDependency)]
 // Infinity Hammer: the peon place tools (see Write Hammer Tools)
@@ -48,7 +48,7 @@ public sealed class Plugin : BaseUnityPlugin
         try { NpcBodies.Register(new MeshyBodies()); }
         catch (System.Exception e) { Log.LogError($"[npcs] bodies: {e}"); }
 
-        Log.LogInfo($"{Name} 0.1.1 loaded" + (failed > 0 ? $" - {failed} patch class(es) failed to bind, see errors above." : "."));
+        Log.LogInfo($"{Name} {PeonsBuild.Version} loaded" + (failed > 0 ? $" - {failed} patch class(es) failed to bind, see errors above." : "."));
     }
 
     void Start()

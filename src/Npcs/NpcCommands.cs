@@ -20,11 +20,11 @@ internal static class NpcCommands
 {
     internal static void Register()
     {
-        new Terminal.ConsoleCommand("pp_npc", "pp_npc spawn [stander|female] [name] | list [metres] | roam [metres] | clear | status (Peons & Peasants' town NPCs, for testing; admins)",
+        new Terminal.ConsoleCommand(CommandNames.Npc, "pp_npc spawn [stander|female] [name] | list [metres] | roam [metres] | clear | status (Peons & Peasants' town NPCs, for testing; admins)",
             Run);
-        new Terminal.ConsoleCommand("pp_npc_at", "pp_npc_at <kind> <x> <y> <z> <yaw> [name]: the server's half of pp_npc spawn", RunAt, onlyServer: true);
-        new Terminal.ConsoleCommand("pp_npc_server", "pp_npc_server <clear|status>: the server's half of pp_npc clear and status", RunServer, onlyServer: true);
-        new Terminal.ConsoleCommand("pp_npc_motion", "pp_npc_motion <bundle|valheim> [metres|all]: where the bundle bodies near you take their idle, walk and run (this screen only)", RunMotion);
+        new Terminal.ConsoleCommand(CommandNames.NpcAt, "pp_npc_at <kind> <x> <y> <z> <yaw> [name]: the server's half of pp_npc spawn", RunAt, onlyServer: true);
+        new Terminal.ConsoleCommand(CommandNames.NpcServer, "pp_npc_server <clear|status>: the server's half of pp_npc clear and status", RunServer, onlyServer: true);
+        new Terminal.ConsoleCommand(CommandNames.NpcMotion, "pp_npc_motion <bundle|valheim> [metres|all]: where the bundle bodies near you take their idle, walk and run (this screen only)", RunMotion);
     }
 
     /// <summary>

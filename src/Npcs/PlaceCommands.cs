@@ -41,35 +41,35 @@ namespace PeonsPeasants.Npcs
         internal static void Register()
         {
             // The trailing true marks a cheat command, so it only runs with devcommands on.
-            new Terminal.ConsoleCommand("pp_place",
+            new Terminal.ConsoleCommand(CommandNames.Place,
                 "role=<role> x=<x> z=<z> [y=] [a=] [name=] [female=0/1] [roam=stand|pace|wander] - places a townsperson (what the Peon hammer tools run). A cheat command: devcommands on. Admins.",
                 Place, true);
 
-            new Terminal.ConsoleCommand("pp_remove_at",
+            new Terminal.ConsoleCommand(CommandNames.RemoveAt,
                 "x=<x> z=<z> - what the 'Peon remove' hammer tool runs: names the placed person nearest that spot, and removes them on a second use within 6 s. A cheat command: devcommands on. Admins.",
                 RemoveAt, true);
 
-            new Terminal.ConsoleCommand("pp_edit_at",
+            new Terminal.ConsoleCommand(CommandNames.EditAt,
                 "x=<x> z=<z> - what the 'Peon edit' hammer tool runs: shows the placed person nearest that spot and how to change them. A cheat command: devcommands on. Admins.",
                 args => Send("edit_at", Kv(args)), true);
 
-            new Terminal.ConsoleCommand("pp_set",
+            new Terminal.ConsoleCommand(CommandNames.Set,
                 "<id> [name=] [role=] [female=0/1] [body=] [roam=stand|pace|wander] - changes a person placed by hand. Admins.",
                 Set);
 
-            new Terminal.ConsoleCommand("pp_here",
+            new Terminal.ConsoleCommand(CommandNames.Here,
                 "<role> [name=] [female=0/1] [roam=stand|pace|wander] - places a townsperson where you stand, facing your way. Admins.",
                 Here);
 
-            new Terminal.ConsoleCommand("pp_list",
+            new Terminal.ConsoleCommand(CommandNames.List,
                 "[radius | all] - the people placed by hand near you (50 m), or all of them. Admins.",
                 List);
 
-            new Terminal.ConsoleCommand("pp_remove",
+            new Terminal.ConsoleCommand(CommandNames.Remove,
                 "<id> - removes a person placed by hand (pp_list shows the ids). Admins.",
                 Remove);
 
-            new Terminal.ConsoleCommand("pp_roles",
+            new Terminal.ConsoleCommand(CommandNames.Roles,
                 "The roles that can be placed, and what each one sells.",
                 Roles);
         }
