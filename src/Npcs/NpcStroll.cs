@@ -55,8 +55,8 @@ namespace PeonsPeasants.Npcs
         {
             if (_nview == null || !_nview.IsValid()) return;
             // The owner holds itself at once; anyone else asks over the RPC.
-            if (_nview.IsOwner()) { _talkUntil = Time.time + 60f; return; }
-            _nview.InvokeRPC(TalkRpc, 60f);
+            if (_nview.IsOwner()) { _talkUntil = Time.time + RoamRules.TalkHold; return; }
+            _nview.InvokeRPC(TalkRpc, RoamRules.TalkHold);
         }
 
         private void RPC_Talk(long sender, float seconds)
@@ -245,8 +245,8 @@ namespace PeonsPeasants.Npcs
             if (!_homeReady)
             {
                 // While unmeasured, it is settled once a second and measured twice a second.
-                if (Time.time >= _settleAt) { _settleAt = Time.time + 1f; _npc.Settle(); }
-                if (Time.time >= _nextMeasure) { _nextMeasure = Time.time + 0.5f; MeasureHome(); }
+                if (Time.time >= _settleAt) { _settleAt = Time.time + SettleEvery; _npc.Settle(); }
+                if (Time.time >= _nextMeasure) { _nextMeasure = Time.time + MeasureEvery; MeasureHome(); }
                 if (!_homeReady) return;
             }
             // A switch flip or a change in the route service's readiness changes the effective
@@ -281,7 +281,7 @@ namespace PeonsPeasants.Npcs
                 _walker.X = at.x; _walker.Y = at.y; _walker.Z = at.z;
                 if (Time.time >= _settleAt)
                 {
-                    _settleAt = Time.time + 1f;
+                    _settleAt = Time.time + SettleEvery;
                     RestOnGround();
                     _walker.Y = transform.position.y;
                 }

@@ -57,7 +57,7 @@ namespace PeonsPeasants.Npcs
             if (_stroll == null) return false;
             _walkChecked = true;
             // A child named PeonsBody walks by itself and gets no gait.
-            if (transform.Find("PeonsBody") != null) return _walkOk = true;
+            if (transform.Find(MeshyBodies.ChildName) != null) return _walkOk = true;
             _gait = NpcGait.Attach(gameObject, _anim);
             return _walkOk = _gait != null;
         }
@@ -68,7 +68,7 @@ namespace PeonsPeasants.Npcs
             get
             {
                 return (_stroll != null ? _stroll.Describe() : "stands")
-                    + (_gait != null && _gait.Active ? string.Format(", walk graph (speed {0:0.0} m/s)", _gait.Speed) : transform.Find("PeonsBody") != null ? ", bundle body" : "");
+                    + (_gait != null && _gait.Active ? string.Format(", walk graph (speed {0:0.0} m/s)", _gait.Speed) : transform.Find(MeshyBodies.ChildName) != null ? ", bundle body" : "");
             }
         }
 

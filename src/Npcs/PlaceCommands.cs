@@ -100,7 +100,7 @@ namespace PeonsPeasants.Npcs
             // Within 6 s of an arming answer, the armed id goes along as confirm=, and the server
             // removes only if that id is still the nearest person. After 6 s a use arms afresh.
             // The 6 must match the server's message.
-            if (_armedId.Length > 0 && now - _armedAt <= 6.0)
+            if (_armedId.Length > 0 && now - _armedAt <= PlacedPick.ConfirmSeconds)
                 kv["confirm"] = _armedId;
             Send("remove_at", kv);
         }

@@ -162,16 +162,16 @@ namespace PeonsPeasants.Npcs
             if (!PlaceArgs.TryFloat(kv, "x", out float x) || !PlaceArgs.TryFloat(kv, "z", out float z))
                 return "Needs x= and z= (the hammer tool fills them in).";
             // Only the nearest placed person within 4 m counts.
-            PlacedPerson near = PlacedPick.Nearest(All, x, z, 4f);
+            PlacedPerson near = PlacedPick.Nearest(All, x, z, PlacedPick.Reach);
             if (near == null)
-                return $"Nobody placed by hand within {4f:0} m of ({F(x)}, {F(z)}).";
+                return $"Nobody placed by hand within {PlacedPick.Reach:0} m of ({F(x)}, {F(z)}).";
             // confirm must be exactly this person's id. A confirm for someone else re-arms on the
             // nearest person instead of removing anyone.
             if (!string.Equals(PlaceArgs.Get(kv, "confirm"), near.Id, StringComparison.Ordinal))
             {
                 armed = near.Id;
                 // The 6 s is the client's window and has to be kept in step with it by hand.
-                return $"Place again on {near.DisplayName} ({near.Id}) within {6d:0} s to REMOVE them.";
+                return $"Place again on {near.DisplayName} ({near.Id}) within {PlacedPick.ConfirmSeconds:0} s to REMOVE them.";
             }
             return Remove(near.Id, out ok);
         }
@@ -212,9 +212,9 @@ namespace PeonsPeasants.Npcs
             if (NpcTable.Current == null) return "No world is running here.";
             if (!PlaceArgs.TryFloat(kv, "x", out float x) || !PlaceArgs.TryFloat(kv, "z", out float z))
                 return "Needs x= and z= (the hammer tool fills them in).";
-            PlacedPerson p = PlacedPick.Nearest(All, x, z, 4f);
+            PlacedPerson p = PlacedPick.Nearest(All, x, z, PlacedPick.Reach);
             if (p == null)
-                return $"Nobody placed by hand within {4f:0} m of ({F(x)}, {F(z)}).";
+                return $"Nobody placed by hand within {PlacedPick.Reach:0} m of ({F(x)}, {F(z)}).";
             ok = true;
             return Describe(p) + "\nChange with: pp_set " + p.Id + " name=<name> role=<role> female=0/1 body=<body> roam=stand|pace|wander";
         }

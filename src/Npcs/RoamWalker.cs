@@ -90,7 +90,7 @@ namespace PeonsPeasants.Npcs
             _crowd = crowd;
             X = x; Y = y; Z = z; Yaw = yaw;
             // The first rest lasts 0.5 to 3.5 s in a wander area and 0.5 to 8.5 s otherwise.
-            _cruise = area.Wander ? 1.7f : 1.3f;
+            _cruise = area.Wander ? RoamRules.WanderSpeed : RoamRules.PaceSpeed;
             _restUntil = 0.5f + rnd() * (area.Wander ? 3f : 8f);
         }
 
@@ -196,7 +196,7 @@ namespace PeonsPeasants.Npcs
             // More than 150 off the line ends the walk as failed.
             if (offLine > 150f) { _route = null; Speed = 0f; RouteFailed = true; return; }
             // Within 2.5 of the end counts as arrived; he then rests at least a second.
-            if (_route.Length - _rs < 2.5f)
+            if (_route.Length - _rs < RoamRules.RouteArrive)
             {
                 _route = null;
                 Speed = 0f;
@@ -219,7 +219,7 @@ namespace PeonsPeasants.Npcs
             }
 
             // What he is walking toward: the point a few metres further on.
-            _route.PointAt(Math.Min(_route.Length, _rs + 5f), out float tx, out float tz, out _);
+            _route.PointAt(Math.Min(_route.Length, _rs + RoamRules.RouteLookahead), out float tx, out float tz, out _);
             // 57.29578 is degrees per radian.
             float toHeading = (float)(Math.Atan2(tx - X, tz - Z) * 57.29578);
 
@@ -312,7 +312,7 @@ namespace PeonsPeasants.Npcs
             float dist = (float)Math.Sqrt(dx * dx + dz * dz);
             // Arrival is within 0.25; the rest after is 1.5 to 5.5 s when wandering and 3 to 10 s
             // otherwise.
-            if (dist < .25f) { Stop(_a.Wander ? 1.5f + _rnd() * 4f : 3f + _rnd() * 7f); return; }
+            if (dist < RoamRules.ArriveWithin) { Stop(_a.Wander ? 1.5f + _rnd() * 4f : 3f + _rnd() * 7f); return; }
 
             float desired = (float)(Math.Atan2(dx, dz) * 57.29578);
             Turn(dt, desired);
@@ -356,7 +356,7 @@ namespace PeonsPeasants.Npcs
         {
             float d = Delta(Yaw, toYaw);
             // At most this much turn in this frame, in whichever direction is nearer.
-            float maxTurn = 260f * dt;
+            float maxTurn = RoamRules.TurnRate * dt;
             Yaw = Wrap(Yaw + Clamp(d, -maxTurn, maxTurn));
         }
 

@@ -164,7 +164,7 @@ namespace PeonsPeasants.Npcs
                     var ch = StateOf(w).Ask(book, Now, at.x, at.z, ChunkMetres, RestMin * RestScale, RestMax * RestScale, Rnd);
                     Write(pkg, ch.Final, ch.RestAfter, ch.Pts);
                 }
-                else if (TownWander.Plan(book, w.Town, at.x, at.z, Rnd, 8f, WanderRestMax, out var wplan, out var wrest))
+                else if (TownWander.Plan(book, w.Town, at.x, at.z, Rnd, WanderRestMin, WanderRestMax, out var wplan, out var wrest))
                     Write(pkg, true, wrest, wplan);
                 else
                     Write(pkg, true, 20f, new List<float>());

@@ -179,7 +179,7 @@ namespace PeonsPeasants.Vendors
         {
             s_have.Clear();
             // Coins are counted even before a shelf arrives, so the word line has a value.
-            s_coins = VendorClient.Count(inv, "Coins");
+            s_coins = VendorClient.Count(inv, VendorClient.CoinsPrefab);
             if (s_shelf == null || inv == null) return;
             foreach (ShelfLine l in s_shelf.Lines)
             {
@@ -449,13 +449,13 @@ namespace PeonsPeasants.Vendors
 
         private static void StageBuy(ShelfLine l, int n)
         {
-            if (l.Stock < 1) { s_message = Words("sold_out"); return; }
+            if (l.Stock < 1) { s_message = Words(VendorNet.SoldOut); return; }
             TrayLine t = Find(s_get, l.Prefab);
             if (t == null)
             {
                 // Each side holds at most 16 lines; adding to a line already staged is always
                 // allowed.
-                if (s_get.Count >= 16) { s_message = Words("tray_full"); return; }
+                if (s_get.Count >= ShopDeal.MaxLines) { s_message = Words("tray_full"); return; }
                 s_get.Add(t = new TrayLine { Prefab = l.Prefab });
             }
             // Capped by the stock, e.g. 5 staged, stock 7, Ctrl-click gives 7, not 25.
@@ -469,7 +469,7 @@ namespace PeonsPeasants.Vendors
             TrayLine t = Find(s_give, l.Prefab);
             if (t == null)
             {
-                if (s_give.Count >= 16) { s_message = Words("tray_full"); return; }
+                if (s_give.Count >= ShopDeal.MaxLines) { s_message = Words("tray_full"); return; }
                 s_give.Add(t = new TrayLine { Prefab = l.Prefab });
             }
             // Capped by the last count of what you carry, not the live pack.
@@ -706,7 +706,7 @@ namespace PeonsPeasants.Vendors
             if (net < 0 && s_coins < -net) return "short_of_coins";
             // The purse is checked against the whole sale value, not the net, e.g. selling 50c
             // while buying 40c still needs 50c in the purse.
-            if (s_shelf != null && Paid > s_shelf.Purse) return "purse_empty";
+            if (s_shelf != null && Paid > s_shelf.Purse) return VendorNet.PurseEmpty;
             Player p = Player.m_localPlayer;
             return VendorClient.CanApply(p != null ? p.GetInventory() : null, Lines(s_get, true), Lines(s_give, false), net);
         }
@@ -741,14 +741,14 @@ namespace PeonsPeasants.Vendors
             {
                 case "open": return "Have a look at what I have.";
                 case "done": return "A fair trade. Come again.";
-                case "sold_out": return "I have no more of that today.";
-                case "price_moved": return "My prices have changed. Look again.";
-                case "purse_empty": return "I cannot pay that much today.";
-                case "not_sold": return "That is not for sale here.";
-                case "not_bought": return "I have no use for that.";
-                case "no_shop": return "I have nothing to sell.";
-                case "off": return "The shops are closed.";
-                case "bad_deal": return "I do not follow you.";
+                case VendorNet.SoldOut: return "I have no more of that today.";
+                case VendorNet.PriceMoved: return "My prices have changed. Look again.";
+                case VendorNet.PurseEmpty: return "I cannot pay that much today.";
+                case VendorNet.NotSold: return "That is not for sale here.";
+                case VendorNet.NotBought: return "I have no use for that.";
+                case VendorNet.NoShop: return "I have nothing to sell.";
+                case VendorNet.Off: return "The shops are closed.";
+                case VendorNet.BadDeal: return "I do not follow you.";
                 case "short_of_coins": return "You have not the coin for that.";
                 case "missing_goods": return "You do not carry that many.";
                 case "bag_full": return "Your pack is too full for that.";
