@@ -93,7 +93,7 @@ namespace PeonsPeasants.Npcs
                 Plugin.Log.LogInfo($"[npcs] Valheim's own motions for the bodies: {s_valheimClips.Count} clips in the Player's controller");
             }
 
-            return name != null && s_valheimClips.TryGetValue(name, out var c1) ? c1 : null;
+            return name != null && s_valheimClips.TryGetValue(name, out var clip) ? clip : null;
         }
 
         /// <summary>Does this build carry a model for this body?</summary>

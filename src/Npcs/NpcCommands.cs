@@ -61,10 +61,10 @@ internal static class NpcCommands
                 // could not follow.
                 if (body.SetMotion(source)) set++; else none++;
             }
-            var which2 = source == MeshyBodies.MotionSource.Meshy ? "the bundle" : "Valheim";
-            Say(args, $"pp_npc_motion: {set} body(ies) now play {which2}'s motions"
+            var sourceName = source == MeshyBodies.MotionSource.Meshy ? "the bundle" : "Valheim";
+            Say(args, $"pp_npc_motion: {set} body(ies) now play {sourceName}'s motions"
                       + (none > 0 ? $", {none} could not (not a Humanoid rig)" : "")
-                      + (all ? "; bodies made from now on play " + which2 + "'s" : $" (within {range:0} m)"));
+                      + (all ? "; bodies made from now on play " + sourceName + "'s" : $" (within {range:0} m)"));
         }
         catch (Exception ex) { Say(args, "pp_npc_motion: " + ex.Message); }
     }

@@ -101,7 +101,7 @@ internal sealed class NpcProp
     internal static NpcProp Attach(Transform root, GameObject body, string asset, string npcId, PropSpec spec)
     {
         // A lab's tuned hold for this NPC replaces the spec's own.
-        if (s_lab.TryGetValue(npcId ?? "", out var twk)) spec = spec.With(twk[0], twk[1], twk[2], (int)twk[3]);
+        if (s_lab.TryGetValue(npcId ?? "", out var tweak)) spec = spec.With(tweak[0], tweak[1], tweak[2], (int)tweak[3]);
 
         // The body's own skin is where the arm bones are (the mesh's bindposes give the
         // arms' lines); it is the measure - the item below is only what is in the hand.
@@ -193,13 +193,13 @@ internal sealed class NpcProp
         if (spec.Item != null)
         {
             var prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(spec.Item) : null;
-            Transform attach = null, eject = null;
+            Transform attach = null, equipOffset = null;
             if (prefab != null)
                 foreach (Transform c in prefab.transform)
                 {
                     // Only direct children of the item prefab are searched for these names.
                     if (c.name == "attach") attach = c;
-                    else if (c.name == "equipoffset") eject = c;
+                    else if (c.name == "equipoffset") equipOffset = c;
                 }
             if (attach != null)
             {
@@ -207,12 +207,12 @@ internal sealed class NpcProp
                 model.name = attach.name;
                 model.SetActive(true);
                 // the item's equip offset, when it has one, places the model
-                model.transform.localPosition = eject != null ? eject.position : Vector3.zero;
-                model.transform.localRotation = eject != null ? eject.rotation : Quaternion.identity;
+                model.transform.localPosition = equipOffset != null ? equipOffset.position : Vector3.zero;
+                model.transform.localRotation = equipOffset != null ? equipOffset.rotation : Quaternion.identity;
                 // a held item: colliders off, its "equiped" part on, and no particles
                 foreach (var c in model.GetComponentsInChildren<Collider>(true)) c.enabled = false;
-                var init = model.transform.Find("equiped");
-                if (init != null) init.gameObject.SetActive(true);
+                var equipped = model.transform.Find("equiped");
+                if (equipped != null) equipped.gameObject.SetActive(true);
                 foreach (var ps in model.GetComponentsInChildren<ParticleSystem>(true))
                 {
                     // Emission is stopped and cleared before the object is switched off, so no
@@ -299,7 +299,7 @@ internal sealed class NpcProp
         if (bounds.size[i1] > bounds.size[i0]) i0 = i1;
         // The blade points to whichever side the box reaches further from the holder's origin.
         // With min -0.1 and max 0.3 it is the positive side.
-        var first0 = Axis(i0) * (bounds.max[i0] >= -bounds.min[i0] ? 1f : -1f);
+        var blade = Axis(i0) * (bounds.max[i0] >= -bounds.min[i0] ? 1f : -1f);
 
         Renderer main = null; Mesh mainMesh = null; float spread = -1f;
         foreach (var (r, m, mb) in meshes)
@@ -318,7 +318,7 @@ internal sealed class NpcProp
         return new Shape
         {
             Head = head0,
-            Blade = first0,
+            Blade = blade,
             Near = near,
             ButtAt = buttAt,
             HeadAt = headAt,

@@ -20,7 +20,7 @@ namespace PeonsPeasants.Npcs
         private int _unmeasured;
         private RoamKind _kind;
         private RoamKind _areaKind;          // the effective behaviour the area below was measured for
-        private float _uoRadius;             // the roam radius as scripted
+        private float _scriptedRadius;       // the roam radius as scripted
         private float _askAt, _askedAt, _lastRest;
         private bool _asked, _lastFinal, _routeInit;
         private Vector3 _home;
@@ -102,7 +102,7 @@ namespace PeonsPeasants.Npcs
         internal string Describe()
         {
             if (!_known) return "stands";
-            return _kind + string.Format(" r={0:0.#} m of {1:0.#}, ", Radius, _uoRadius) + (_nview != null && _nview.IsValid()
+            return _kind + string.Format(" r={0:0.#} m of {1:0.#}, ", Radius, _scriptedRadius) + (_nview != null && _nview.IsValid()
                 ? (_nview.IsOwner() ? "owned here, " + (_walker == null ? "no walker yet" : _walker.Walking ? "walking" : "resting")
                     : _nview.GetZDO().HasOwner() ? "owned elsewhere" : "unowned") : "no zdo")
                 + (_area != null && _homeReady ? string.Format(", home y {0:0.0}{1}", _area.HomeY, _area.Indoors ? ", indoors" : "") : ", home not measured")
@@ -149,7 +149,7 @@ namespace PeonsPeasants.Npcs
                 if (k == RoamKind.Stall || k == RoamKind.Fire) return 4f;
                 if (_kind == RoamKind.Town) return NpcMoveConfig.WanderMetres.Value;
                 if (_kind == RoamKind.World) return NpcMoveConfig.PaceMetres.Value;
-                return RoamRules.Capped(_kind, _uoRadius, NpcMoveConfig.PaceMetres.Value, NpcMoveConfig.WanderMetres.Value);
+                return RoamRules.Capped(_kind, _scriptedRadius, NpcMoveConfig.PaceMetres.Value, NpcMoveConfig.WanderMetres.Value);
             }
         }
 
@@ -212,7 +212,7 @@ namespace PeonsPeasants.Npcs
             if (kind <= 0 || m < 1f) return false;
 
             _kind = (RoamKind)kind;
-            _uoRadius = m;
+            _scriptedRadius = m;
             // With no scripted home, where it stands now is used.
             _home = z.GetVec3(NpcKeys.RoamHome, transform.position);
             _known = true;
@@ -341,13 +341,13 @@ namespace PeonsPeasants.Npcs
                 ground = hint;
             }
             _unmeasured = 0;
-            bool wonders = k == RoamKind.Wander;
+            bool wanders = k == RoamKind.Wander;
             _area = new RoamArea
             {
                 HomeX = at.x, HomeY = ground, HomeZ = at.z, Radius = Radius,
-                Wander = wonders,
+                Wander = wanders,
                 Indoors = k == RoamKind.Pace && _world.Covered(at.x, ground, at.z),
-                Band = route ? 3f : 2.5f + 0.05f * Mathf.Min(_uoRadius, 40f),
+                Band = route ? 3f : 2.5f + 0.05f * Mathf.Min(_scriptedRadius, 40f),
             };
             _areaKind = k;
             _homeReady = true;

@@ -84,13 +84,13 @@ namespace PeonsPeasants.Npcs
 
                 // A walker that is neither in the table nor one of the book's extras is left out, and counted.
                 int unknown = 0;
-                var aides = new HashSet<string>(StringComparer.Ordinal);
-                foreach (var aid in book.Extras)
-                    aides.Add(aid.Id);
+                var extraIds = new HashSet<string>(StringComparer.Ordinal);
+                foreach (var extra in book.Extras)
+                    extraIds.Add(extra.Id);
                 // Walks a copy of the keys, because removing from the dictionary while enumerating
                 // it throws.
                 foreach (var id in new List<string>(book.Walkers.Keys))
-                    if (!table.ById.ContainsKey(id) && !aides.Contains(id))
+                    if (!table.ById.ContainsKey(id) && !extraIds.Contains(id))
                     {
                         book.Walkers.Remove(id);
                         unknown++;
@@ -98,11 +98,11 @@ namespace PeonsPeasants.Npcs
 
                 _current = book;
                 // Extras the book no longer lists leave the world.
-                NpcSeeder.RemoveExtras(aides.Contains);
-                int world2 = 0;
+                NpcSeeder.RemoveExtras(extraIds.Contains);
+                int worldWalkers = 0;
                 foreach (var w in book.Walkers.Values)
-                    if (w.World) world2++;
-                Report($"[routes] world \"{_world}\": {book.Nodes.Count} nodes, {book.Edges.Count} edges, {book.Walkers.Count - world2 - book.Extras.Count} town wanderers and {world2} world walkers from {file}"
+                    if (w.World) worldWalkers++;
+                Report($"[routes] world \"{_world}\": {book.Nodes.Count} nodes, {book.Edges.Count} edges, {book.Walkers.Count - worldWalkers - book.Extras.Count} town wanderers and {worldWalkers} world walkers from {file}"
                     + (book.Extras.Count > 0 ? $" ({book.Extras.Count} generic townsfolk it could add)" : "")
                     + (unknown > 0 ? $" ({unknown} NPCs the table does not have, left out)" : ""));
             }

@@ -40,17 +40,17 @@ namespace PeonsPeasants.Vendors
 
         internal static void EnsureRegistered()
         {
-            ZRoutedRpc refs = ZRoutedRpc.instance;
+            ZRoutedRpc rpc = ZRoutedRpc.instance;
             // Registration is per ZRoutedRpc instance. A new instance, as in a new session,
             // registers again; the same one never registers twice.
-            if (refs == null || refs == _registeredOn) return;
-            _registeredOn = refs;
+            if (rpc == null || rpc == _registeredOn) return;
+            _registeredOn = rpc;
             try
             {
-                refs.Register<ZPackage>(OpenRpc, VendorServer.RPC_Open);
-                refs.Register<ZPackage>(DealRpc, VendorServer.RPC_Deal);
-                refs.Register<ZPackage>(ShelfRpc, VendorClient.RPC_Shelf);
-                refs.Register<ZPackage>(AnswerRpc, VendorClient.RPC_Answer);
+                rpc.Register<ZPackage>(OpenRpc, VendorServer.RPC_Open);
+                rpc.Register<ZPackage>(DealRpc, VendorServer.RPC_Deal);
+                rpc.Register<ZPackage>(ShelfRpc, VendorClient.RPC_Shelf);
+                rpc.Register<ZPackage>(AnswerRpc, VendorClient.RPC_Answer);
             }
             catch (Exception e) { Plugin.Log.LogWarning($"[vendors] the store's RPCs: register failed: {e.Message}"); }
         }

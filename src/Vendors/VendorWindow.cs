@@ -544,9 +544,9 @@ namespace PeonsPeasants.Vendors
                 GUI.Label(new Rect(c.xMax - ScaleTray(74f), c.y, ScaleTray(70f), c.height), "value", GiltFrameTheme.Key);
             }
 
-            float treeRows = TrayRows * rowH + ScaleTray(4f);
-            Rect getWell = new Rect(getCol.x, getCol.yMax + ScaleTray(2f), halfW, treeRows);
-            Rect giveWell = new Rect(giveCol.x, giveCol.yMax + ScaleTray(2f), halfW, treeRows);
+            float wellHeight = TrayRows * rowH + ScaleTray(4f);
+            Rect getWell = new Rect(getCol.x, getCol.yMax + ScaleTray(2f), halfW, wellHeight);
+            Rect giveWell = new Rect(giveCol.x, giveCol.yMax + ScaleTray(2f), halfW, wellHeight);
             GiltFrameTheme.DrawInset(getWell);
             GiltFrameTheme.DrawInset(giveWell);
 
