@@ -643,7 +643,7 @@ namespace PeonsPeasants.Npcs
                 + (_labFrozen ? "; held at one moment" : "");
         }
 
-        private System.Collections.Generic.IEnumerable<string> Enumerate()
+        private IEnumerable<string> Enumerate()
             => Enumerable.Range(0, (int)Slot.Count).Where(i => _have[i]).Select(i => $"{(Slot)i}={_clipNames[i]}");
 
         internal NpcProp Prop => _prop;

@@ -134,8 +134,7 @@ internal sealed class NpcProp
 
         // Shapes are in the holder's frame, and every holder builds the same model the same way,
         // so one measurement serves every NPC using this source.
-        var key = source;
-        if (!s_shapes.TryGetValue(key, out var shape))
+        if (!s_shapes.TryGetValue(source, out var shape))
         {
             shape = Measure(holder, model);
             if (shape == null)
@@ -145,7 +144,7 @@ internal sealed class NpcProp
                     + ") has no mesh, so it holds none");
                 return null;
             }
-            s_shapes[key] = shape;
+            s_shapes[source] = shape;
         }
         // a game item that is too big falls back to our own model
         if (spec.Item != null && source == spec.Item && shape.Size > spec.MaxSize && spec.Own != null)

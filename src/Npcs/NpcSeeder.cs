@@ -48,7 +48,7 @@ namespace PeonsPeasants.Npcs
         internal static void SeedZone(int zx, int zy)
         {
             if (!PeonsConfig.NpcsEnabled.Value) return;
-            if (ZDOMan.instance == null || (UnityEngine.Object)ZNetScene.instance == null) return;
+            if (ZDOMan.instance == null || ZNetScene.instance == null) return;
             NpcTable table = NpcTable.Current;
             if (table == null) return;
 
@@ -201,10 +201,9 @@ namespace PeonsPeasants.Npcs
             unchecked
             {
                 hash = 2166136261;
-                string text = e.Id;
-                for (int i = 0; i < text.Length; i++)
+                for (int i = 0; i < e.Id.Length; i++)
                 {
-                    hash ^= text[i];
+                    hash ^= e.Id[i];
                     hash *= 16777619;
                 }
             }

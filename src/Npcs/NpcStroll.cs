@@ -327,7 +327,7 @@ namespace PeonsPeasants.Npcs
             bool route = k == RoamKind.Town || k == RoamKind.World;
             // Route walkers and the later kinds are measured where they stand; the rest
             // at their scripted home.
-            Vector3 at = route || (int)_kind > 2 ? p : _home;
+            Vector3 at = route || _kind > RoamKind.Wander ? p : _home;
             // The current height is the hint while it stands within 6 m (x plus z distance) of the
             // measured spot, for example 3 + 2 = 5; further off, the spot's own height is used.
             float hint = Mathf.Abs(p.x - at.x) + Mathf.Abs(p.z - at.z) < 6f ? p.y : at.y;

@@ -241,8 +241,7 @@ namespace PeonsPeasants.Npcs
                 // hand-placed people, or a new world that gets the map's copy.
                 if (!System.IO.File.Exists(path))
                 {
-                    string folder, label;
-                    folder = MapFolder.DirectoryFor(FileName, out label);
+                    string folder = MapFolder.DirectoryFor(FileName, out string label);
                     string from = folder != null ? System.IO.Path.Combine(folder, FileName) : null;
                     if (from == null || !System.IO.File.Exists(from))
                         Report("[npcs] world \"" + _world + "\": no " + FileName + " here or in a map folder (looked in: " + MapFolder.Describe() + "); only the people placed by hand");

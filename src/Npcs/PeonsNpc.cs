@@ -29,7 +29,7 @@ namespace PeonsPeasants.Npcs
         /// </summary>
         private static int s_logged;
         private ZNetView _nview;
-        private UnityEngine.Animator _anim;
+        private Animator _anim;
         private LookAt _look;
         private bool _hasStand;
         private bool _female;
@@ -96,7 +96,7 @@ namespace PeonsPeasants.Npcs
 
         private void Start()
         {
-            _anim = GetComponentInChildren<UnityEngine.Animator>();
+            _anim = GetComponentInChildren<Animator>();
             _look = GetComponentInChildren<LookAt>();
             _collider = GetComponent<Collider>();
             _stroll = GetComponent<NpcStroll>();
@@ -227,7 +227,7 @@ namespace PeonsPeasants.Npcs
                 {
                     // A collider on a rigidbody (ship or cart hull) is not ground: a stand-in
                     // aboard stays where it was placed.
-                    if (!(bool)hit.collider.attachedRigidbody && Mathf.Abs(hit.point.y - p.y) > 0.05f) { p.y = hit.point.y; transform.position = p; }
+                    if (hit.collider.attachedRigidbody == null && Mathf.Abs(hit.point.y - p.y) > 0.05f) { p.y = hit.point.y; transform.position = p; }
                 }
             }
             finally { if (collider && _collider != null) _collider.enabled = true; }

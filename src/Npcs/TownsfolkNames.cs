@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 namespace PeonsPeasants.Npcs;
 
@@ -49,8 +50,8 @@ internal static class WorkChoice
         => asset != null && (asset.EndsWith("_f", StringComparison.Ordinal) || asset.IndexOf("_f_", StringComparison.Ordinal) >= 0);
 
     /// The work loop each asset carries.
-    internal static readonly System.Collections.Generic.Dictionary<string, string> LoopOfAsset =
-        new System.Collections.Generic.Dictionary<string, string>(System.StringComparer.Ordinal)
+    internal static readonly Dictionary<string, string> LoopOfAsset =
+        new Dictionary<string, string>(StringComparer.Ordinal)
         {
             {"smith_m", "hammer"},
             {"smith_f", "hammer"},
@@ -77,8 +78,8 @@ internal static class WorkChoice
         };
 
     /// The loop each trade works in.
-    internal static readonly System.Collections.Generic.Dictionary<string, string> TradeLoops =
-        new System.Collections.Generic.Dictionary<string, string>(System.StringComparer.Ordinal)
+    internal static readonly Dictionary<string, string> TradeLoops =
+        new Dictionary<string, string>(StringComparer.Ordinal)
         {
             {"Carpenter","saw"},{"Shipwright","saw"},{"Bowyer","saw"},
             {"Blacksmith","hammer"},{"BlacksmithGuildmaster","hammer"},{"Weaponsmith","hammer"},{"Armorer","hammer"},
@@ -88,8 +89,8 @@ internal static class WorkChoice
         };
 
     /// The assets that carry each loop, male and female.
-    internal static readonly System.Collections.Generic.Dictionary<string, System.Collections.Generic.KeyValuePair<string,string>> LoopSource =
-        new System.Collections.Generic.Dictionary<string, System.Collections.Generic.KeyValuePair<string,string>>(System.StringComparer.Ordinal)
+    internal static readonly Dictionary<string, KeyValuePair<string,string>> LoopSource =
+        new Dictionary<string, KeyValuePair<string,string>>(StringComparer.Ordinal)
         {
             {"hammer", Pair("smith_m","smith_f")}, {"saw", Pair("apron_m_b","apron_f_b")},
             {"wipe", Pair("apron_m","apron_f")}, {"fish", Pair("tool_f","tool_f")}, {"hoe", Pair("tool_m","tool_m")},
@@ -101,12 +102,12 @@ internal static class WorkChoice
     /// <summary>
     /// Key is the male asset and Value the female one.
     /// </summary>
-    static System.Collections.Generic.KeyValuePair<string,string> Pair(string m, string f)
-        => new System.Collections.Generic.KeyValuePair<string,string>(m, f);
+    static KeyValuePair<string,string> Pair(string m, string f)
+        => new KeyValuePair<string,string>(m, f);
 
     /// The asset to draw a role's loop from: its own where it already carries that loop, else one of
     /// the loop's sources, its own sex first, where hasWork allows.
-    internal static string ClipAsset(string role, string asset, System.Func<string, bool> hasWork)
+    internal static string ClipAsset(string role, string asset, Func<string, bool> hasWork)
     {
         var l = LoopFor(role, asset);
         // The asset is kept when it carries no loop, already carries the role's loop, or the loop

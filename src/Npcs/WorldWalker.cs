@@ -160,8 +160,7 @@ internal static class TownWander
         // Only this town's own streets, never the roads out of it.
         bool own(RouteEdge e) => !e.Road && book.Nodes[e.A].Town == town;
         // Close to the streets he keeps close; from further out he may come a long way in.
-        float approach;
-        approach = book.Snap(x, z, own, 160f, out _) ? 160f : ApproachMax;
+        float approach = book.Snap(x, z, own, 160f, out _) ? 160f : ApproachMax;
 
         var goals = new List<int>();
         foreach (var n in nodes)
