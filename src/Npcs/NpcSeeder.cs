@@ -243,9 +243,7 @@ namespace PeonsPeasants.Npcs
                 ZDOMan.instance.DestroyZDO(z);
                 changed++;
             }
-            // The id cache still names the removed ones: cleared, and the next lookup scans again.
-            IdCache.Clear();
-            _scanned = -100f;
+            ForgetIds();
             return changed;
         }
 
@@ -285,6 +283,14 @@ namespace PeonsPeasants.Npcs
         /// lookup always scans.
         /// </summary>
         private static float _scanned = -100f;
+
+        // After NPCs are removed: the id cache still names them, so it is cleared, and the next
+        // lookup scans again.
+        private static void ForgetIds()
+        {
+            IdCache.Clear();
+            _scanned = -100f;
+        }
 
         internal static bool TryFindZdo(string id, out ZDO zdo)
         {
@@ -341,8 +347,7 @@ namespace PeonsPeasants.Npcs
                 ZDOMan.instance.DestroyZDO(z);
                 changed++;
             }
-            IdCache.Clear();   // never leave an id pointing at a removed ZDO
-            _scanned = -100f;  // and the next lookup scans again
+            ForgetIds();
             return changed;
         }
 
@@ -357,8 +362,7 @@ namespace PeonsPeasants.Npcs
                 ZDOMan.instance.DestroyZDO(z);
                 changed++;
             }
-            IdCache.Clear();   // never leave an id pointing at a removed ZDO
-            _scanned = -100f;  // and the next lookup scans again
+            ForgetIds();
             return changed;
         }
     }
